@@ -365,7 +365,10 @@ namespace EasyView
 			ShowZoomWin		= true;
 
 			if(InitialFile != null && InitialFile.Length > 0) 
+			{
 				OpenProfile(InitialFile, false);
+				if(Profile != null) LastOpened = InitialFile;
+			}
 
 			// диалог палитры
 			PD				= new PaletteDialog(this);
@@ -551,7 +554,7 @@ namespace EasyView
 				ProfRect.Y = SampleFrom;
 				ProfRect.Width = TraceTo - TraceFrom;
 				ProfRect.Height = SampleTo - SampleFrom;
-				CanvasGraph.DrawImage(ProfBmp, OutRect, ProfRect, GraphicsUnit.World);
+				CanvasGraph.DrawImage(ProfBmp, OutRect, ProfRect, GraphicsUnit.Pixel);
 				CanvasGraph.DrawRectangle(new Pen(Color.Black), OutRect);
 
 				// А теперь вывод шкал глубин
@@ -561,7 +564,7 @@ namespace EasyView
 				// Зум-окно
 				if(!FitToScreen && ShowZoomWin)
 				{
-					CanvasGraph.DrawImage(ProfBmp, ZoomWinRect, ProfRectInit, GraphicsUnit.World);
+					CanvasGraph.DrawImage(ProfBmp, ZoomWinRect, ProfRectInit, GraphicsUnit.Pixel);
 					CanvasGraph.DrawRectangle(new Pen(Color.Black, 2), ZoomWinFrameRect);
 
 					// На этом фрейме показать видимую область
@@ -773,7 +776,7 @@ namespace EasyView
 				ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * (float)SampleFrom / (float)ProfRectInit.Height);
 				ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * (float)ProfRect.Width / (float)ProfRectInit.Width);
 				ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * (float)ProfRect.Height / (float)ProfRectInit.Height);
-				gxZoomWin.DrawImage(ProfBmp, gxZoomWinRect, ProfRectInit, GraphicsUnit.World);
+				gxZoomWin.DrawImage(ProfBmp, gxZoomWinRect, ProfRectInit, GraphicsUnit.Pixel);
 			}
 		}
 

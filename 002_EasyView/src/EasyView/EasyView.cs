@@ -400,7 +400,7 @@ namespace EasyView
 
 			dir = Directory.GetDirectories(target);
 			foreach(string file in dir)
-			{s = file.LastIndexOf('\\');
+			{s = file.LastIndexOfAny(new char[] {'\\', '/'});
 			 if(s >= 0)
 					 dirname = file.Substring(s+1);
 			 else
@@ -410,20 +410,20 @@ namespace EasyView
 			 else
 					 tn2 = tn0.Nodes.Add(dirname);
 
-			 tn2.ImageIndex = 2 + DetectImageIndex(file);
+			 tn2.ImageIndex = 2 + DetectImageIndex(target + dirname);
 			 a = Directory.GetDirectories(target + dirname + @"\");
 			 if(a.Length > 0)
 						tn2.Nodes.Add(a[0]);
 
-			 a = Directory.GetFiles(target + dirname + @"\", mask);
+			 a = GetFiles(target + dirname + @"\", mask);
 			 if(a.Length > 0)
 						tn2.Nodes.Add(a[0]);
 			};
 
 			if((mask != null) && (mask.Length > 0))
-			{ s3 = Directory.GetFiles(target, mask);
+			{ s3 = GetFiles(target, mask);
 				foreach(string file in s3)
-				{s = file.LastIndexOf('\\');
+				{s = file.LastIndexOfAny(new char[] {'\\', '/'});
 				 if(s >= 0)
 						 dirname = file.Substring(s+1);
 				 else
@@ -433,9 +433,13 @@ namespace EasyView
 				 else
 					 tn2 = tn0.Nodes.Add(dirname);
 
-				 tn2.ImageIndex = 2 + DetectImageIndex(file);
+				 tn2.ImageIndex = 2 + DetectImageIndex(target + dirname);
 			  };
 			}
+		}
+		// Matches the mask's ending in any case, as on a file system that does not tell case apart.
+		private string[] GetFiles(string dir, string mask)
+		{ return Array.FindAll(Directory.GetFiles(dir), delegate(string f) { return f.ToLower().EndsWith(mask.TrimStart('*').ToLower()); });
 		}
 		private int DetectImageIndex(string dir)
 		{  int res;
@@ -461,7 +465,7 @@ namespace EasyView
 		{ TreeNode tn = e.Node;
 
 			FolderTView.PathSeparator = "\\";
-			ProcessDirectory(tn, tn.FullPath + @"\", "*.sgy");
+			ProcessDirectory(tn, "\\" + tn.FullPath + @"\", "*.sgy");
 		}
 
 		private void menuItem2_Click(object sender, System.EventArgs e)
@@ -481,14 +485,14 @@ namespace EasyView
 			if(tn.FullPath != "")
 			{ FolderTView.PathSeparator = "\\";
 			  a = DetectImageIndex(FolderTView.PathSeparator + tn.FullPath);
-			  FolderName = tn.FullPath;
+			  FolderName = FolderTView.PathSeparator + tn.FullPath;
 			  FolderTView.SelectedImageIndex = 2;
 			  if(a < 2)
 				{ FolderName += @"\";
 				  FolderTView.SelectedImageIndex = 0;
 				}
 			  FolderTView.SelectedImageIndex += a;
-			  if(FolderTView.SelectedImageIndex >= 4)
+			  if(a >= 2)
 			  { menuItem2.Enabled = true;
 				 menuItem2_Click(sender, null);
 			  }

@@ -266,11 +266,11 @@ namespace EasyView
 		private void ColorButton_Click_1(object sender, System.EventArgs e)
 		{
 			ColorDialog dlg = new ColorDialog();
-			dlg.SetColor(ColorButton.BackColor);
+			dlg.Color = ColorButton.BackColor;
 			if (dlg.ShowDialog() == DialogResult.OK)
 			{
 				int i = System.Convert.ToInt32(ColorButton.Tag) - 1;
-				Color col = dlg.GetColor();
+				Color col = dlg.Color;
 				ColorButton.BackColor = ColorButtons[i].BackColor = col;
 				// The text colour is the RGB inverse of the background, so the stop number stays
 				// readable.
@@ -794,6 +794,7 @@ namespace EasyView
 			// 
 			// PalleteTBar
 			// 
+			this.PalleteTBar.AutoSize = false;
 			this.PalleteTBar.LargeChange = 10;
 			this.PalleteTBar.Location = new System.Drawing.Point(6, 2);
 			this.PalleteTBar.Maximum = 255;

@@ -1,0 +1,226 @@
+extern alias viewer;
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using viewer::EasyView;
+using Xunit;
+using TPalette = viewer::TPalette;
+using TPaletteColor = viewer::TPaletteColor;
+using TGainFunction = viewer::TGainFunction;
+using TScale = viewer::TScale;
+using ScaleOrientation = viewer::ScaleOrientation;
+
+namespace Tests
+{
+	/// <summary>Lets a test press and drag the mouse on the viewer's window.</summary>
+	public class DragEWForm : EWForm
+	{
+		public DragEWForm(string s) : base(s) { }
+		public void Drag(int x0, int y0, int x1, int y1)
+		{
+			OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x0, y0, 0));
+			OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x1, y1, 0));
+		}
+	}
+
+	public class ViewerTests
+	{
+		static object Field(object o, string name)
+		{
+			return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+		}
+
+		// Closes the first modal dialog of type T that opens, through the given action.
+		static void WhenOpen<T>(Func<T, bool> act) where T : Form
+		{
+			Timer tm = new Timer();
+			tm.Interval = 200;
+			tm.Tick += delegate
+			{
+				foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
+					if (f is T && act((T)f)) tm.Stop();
+			};
+			tm.Start();
+		}
+
+		[Fact]
+		public void StartWithFileShowsProfileFittedWithScales()
+		{
+			string file = SegyFile.Write(480, 301, 50, 9.0, new int[] { 10 });
+			EWForm ew = new EWForm(file);
+			Assert.NotNull(ew.Profile);
+			Assert.Equal(480, ew.Profile.Samples);
+			Assert.Equal(301, ew.Profile.Traces);
+			Assert.InRange(ew.Profile.TimeRange, 49.5f, 50.5f);
+			Assert.Equal(9.0, ew.Profile.Permitivity);
+			Assert.InRange(ew.Profile.MaxDepth, 2.4f, 2.6f);
+			Assert.Equal(15.05f, ew.Profile.Distance, 2);
+			Assert.StartsWith("Control unit: Test unit", ew.Profile.TextInfo);
+			Assert.True(ew.FitToScreen);
+			Assert.Equal(301, ew.TraceTo - ew.TraceFrom);
+			Assert.Equal(480, ew.SampleTo - ew.SampleFrom);
+			Assert.Equal(304, ew.ProfBmp.Width);
+			// The marked trace is drawn cyan, the others through the palette.
+			Assert.Equal(Color.FromArgb(0, 255, 255), ew.ProfBmp.GetPixel(10, 5));
+			Assert.Equal(ew.InitialPalette.PaletteData[127].PaletteColor.ToArgb(), ew.ProfBmp.GetPixel(11, 5).ToArgb());
+			ew.Dispose();
+		}
+
+		[Fact]
+		public void OpenWalksFromRootAndOpensPickedFile()
+		{
+			string file = SegyFile.Write(128, 40, 50, 5.0, new int[0]);
+			EWForm ew = new EWForm("");
+			string[] parts = file.Trim('/').Split('/');
+			WhenOpen<BrowseFolder>(delegate (BrowseFolder bf)
+			{
+				TreeView tv = (TreeView)Field(bf, "FolderTView");
+				TreeNodeCollection nodes = tv.Nodes;
+				TreeNode found = null;
+				foreach (string part in parts)
+				{
+					found = null;
+					foreach (TreeNode n in nodes)
+						if (n.Text == part) found = n;
+					if (found == null) return false;
+					found.Expand();
+					nodes = found.Nodes;
+				}
+				tv.SelectedNode = found;
+				return true;
+			});
+			ew.Open_Click();
+			Assert.NotNull(ew.Profile);
+			Assert.Equal(40, ew.Profile.Traces);
+			Assert.Equal("\\" + string.Join("\\", parts), ew.Profile.FileName);
+			ew.Close();
+		}
+
+		[Fact]
+		public void BrowseFolderRefusesAFolder()
+		{
+			BrowseFolder bf = new BrowseFolder();
+			bf.FolderName = "\\tmp\\";
+			string shown = null;
+			WhenOpen<Form>(delegate (Form f)
+			{
+				if (!f.GetType().Name.Contains("MessageBox")) return false;
+				shown = f.Text;
+				f.Close();
+				return true;
+			});
+			MethodInfo select = typeof(BrowseFolder).GetMethod("menuItem2_Click", BindingFlags.NonPublic | BindingFlags.Instance);
+			select.Invoke(bf, new object[] { null, null });
+			Assert.Equal(DialogResult.None, bf.DialogResult);
+			Assert.NotNull(shown);
+		}
+
+		[Fact]
+		public void ProfileOver2500TracesIsCut()
+		{
+			string file = SegyFile.Write(16, 2600, 50, 5.0, new int[0]);
+			EWForm ew = new EWForm(file);
+			Assert.Equal(EWForm.MaximumAllowedTraces, ew.Profile.Traces);
+			Assert.Equal(2504, ew.ProfBmp.Width);
+			ew.Dispose();
+		}
+
+		[Fact]
+		public void PropertiesShowTheOpenProfile()
+		{
+			string file = SegyFile.Write(256, 120, 100, 4.0, new int[0]);
+			EWForm ew = new EWForm(file);
+			string text = new InfoForm(ew).InfoText.Text;
+			Assert.Contains("Samples: 256", text);
+			Assert.Contains("Traces: 120", text);
+			Assert.Contains("Permittivity: 4.00", text);
+			Assert.Contains("Control unit: Test unit", text);
+			Assert.Contains(file.Replace('/', '\\').TrimStart('\\'), text.Replace('/', '\\'));
+			ew.Dispose();
+			Assert.Equal("No profile is open.", new InfoForm(new EWForm("")).InfoText.Text);
+		}
+
+		[Fact]
+		public void PaletteSelectRedrawsProfileAndExitSavesIt()
+		{
+			string file = SegyFile.Write(64, 20, 50, 5.0, new int[0]);
+			EWForm ew = new EWForm(file);
+			ew.InitialPalette.Assign(new TPaletteColor(Color.Red, 128), 5);
+			WhenOpen<PaletteDialog>(delegate (PaletteDialog pd) { pd.DialogResult = DialogResult.OK; return true; });
+			ew.Palette_Click();
+			// Sample value 0 maps to entry 127, next to the red stop at 128.
+			Assert.Equal(Color.FromArgb(255, 1, 1), ew.ProfBmp.GetPixel(3, 5));
+			((MenuItem)Field(ew, "menuItem9")).PerformClick();
+			EWForm again = new EWForm("");
+			Assert.Equal(Color.Red.ToArgb(), again.InitialPalette.PaletteData[128].PaletteColor.ToArgb());
+			again.InitialPalette = new TPalette();
+			again.Show();
+			again.Close();
+		}
+
+		[Fact]
+		public void ActualSizeDragAndFitToScreen()
+		{
+			string file = SegyFile.Write(600, 1000, 50, 5.0, new int[0]);
+			DragEWForm ew = new DragEWForm(file);
+			ew.Show();
+			ew.ActualSize_Click();
+			Assert.False(ew.FitToScreen);
+			Assert.Equal(ew.OutRect.Width, ew.TraceTo - ew.TraceFrom);
+			Assert.Equal(0, ew.TraceFrom);
+			ew.Drag(150, 100, 90, 80);
+			Assert.Equal(60, ew.TraceFrom);
+			Assert.Equal(20, ew.SampleFrom);
+			// A drag past the start stops at the profile edge.
+			ew.Drag(90, 80, 400, 400);
+			Assert.Equal(0, ew.TraceFrom);
+			Assert.Equal(0, ew.SampleFrom);
+			// A tap in the overview centres the view there.
+			ew.Drag(ew.ZoomWinRect.Right - 2, ew.ZoomWinRect.Bottom - 2, ew.ZoomWinRect.Right - 2, ew.ZoomWinRect.Bottom - 2);
+			Assert.True(ew.TraceFrom > 0);
+			ew.FitToScreen_Click();
+			Assert.Equal(0, ew.TraceFrom);
+			Assert.Equal(1000, ew.TraceTo);
+			ew.Dispose();
+		}
+
+		[Fact]
+		public void GainCurveInterpolatesAmplitudeBetweenPoints()
+		{
+			TGainFunction g = new TGainFunction(100, 100);
+			g.GainPoints[0].x = 0; g.GainPoints[0].y = 0;
+			g.GainPoints[1].x = 1; g.GainPoints[1].y = 20;
+			g.GainPointsCount = 2;
+			Assert.Equal(1.0, g.GainFunction[0], 6);
+			Assert.Equal(5.5, g.GainFunction[50], 6);
+			Assert.Equal(1 + 9 * 0.99, g.GainFunction[99], 6);
+		}
+
+		[Fact]
+		public void PaletteMixesColoursBetweenStops()
+		{
+			TPalette p = new TPalette();
+			Assert.Equal(Color.White.ToArgb(), p.PaletteData[0].PaletteColor.ToArgb());
+			Assert.Equal(Color.Black.ToArgb(), p.PaletteData[255].PaletteColor.ToArgb());
+			p.Assign(new TPaletteColor(Color.FromArgb(255, 0, 0), 100), 4);
+			Assert.Equal(Color.FromArgb(255, 127, 127).ToArgb(), p.PaletteData[50].PaletteColor.ToArgb());
+			Assert.Equal(255, p.PaletteData[100].Red);
+			p.Uncheck(4);
+			Assert.Equal(155, p.PaletteData[100].Red);
+		}
+
+		[Fact]
+		public void ScaleStepGrowsUntilTicksFit()
+		{
+			TScale s = new TScale(ScaleOrientation.soHorizontal, new Rectangle(0, 0, 200, 40), 0, 1000, 1, "Traces");
+			// Range 1000 over 200 pixels: step 1 grows tenfold to 10, then to 30 so that small
+			// ticks are at least 3 pixels apart.
+			Assert.Equal(30, s.Step);
+			Assert.Equal(300, s.BigStep);
+			TScale v = new TScale(ScaleOrientation.soVertical, new Rectangle(0, 0, 36, 100), 0, 5, 0.1, "Depth, m");
+			Assert.True(v.SmallStep / (5.0 / 100) >= 3);
+		}
+	}
+}

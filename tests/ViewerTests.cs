@@ -32,19 +32,6 @@ namespace Tests
 			return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 		}
 
-		// Closes the first modal dialog of type T that opens, through the given action.
-		static void WhenOpen<T>(Func<T, bool> act) where T : Form
-		{
-			Timer tm = new Timer();
-			tm.Interval = 200;
-			tm.Tick += delegate
-			{
-				foreach (Form f in new System.Collections.ArrayList(Application.OpenForms))
-					if (f is T && act((T)f)) tm.Stop();
-			};
-			tm.Start();
-		}
-
 		[Fact]
 		public void StartWithFileShowsProfileFittedWithScales()
 		{
@@ -74,7 +61,7 @@ namespace Tests
 			string file = SegyFile.Write(128, 40, 50, 5.0, new int[0]);
 			EWForm ew = new EWForm("");
 			string[] parts = file.Trim('/').Split('/');
-			WhenOpen<BrowseFolder>(delegate (BrowseFolder bf)
+			Gui.WhenOpen<BrowseFolder>(delegate (BrowseFolder bf)
 			{
 				TreeView tv = (TreeView)Field(bf, "FolderTView");
 				TreeNodeCollection nodes = tv.Nodes;
@@ -104,7 +91,7 @@ namespace Tests
 			BrowseFolder bf = new BrowseFolder();
 			bf.FolderName = "\\tmp\\";
 			string shown = null;
-			WhenOpen<Form>(delegate (Form f)
+			Gui.WhenOpen<Form>(delegate (Form f)
 			{
 				if (!f.GetType().Name.Contains("MessageBox")) return false;
 				shown = f.Text;
@@ -148,7 +135,7 @@ namespace Tests
 			string file = SegyFile.Write(64, 20, 50, 5.0, new int[0]);
 			EWForm ew = new EWForm(file);
 			ew.InitialPalette.Assign(new TPaletteColor(Color.Red, 128), 5);
-			WhenOpen<PaletteDialog>(delegate (PaletteDialog pd) { pd.DialogResult = DialogResult.OK; return true; });
+			Gui.WhenOpen<PaletteDialog>(delegate (PaletteDialog pd) { pd.DialogResult = DialogResult.OK; return true; });
 			ew.Palette_Click();
 			// Sample value 0 maps to entry 127, next to the red stop at 128.
 			Assert.Equal(Color.FromArgb(255, 1, 1), ew.ProfBmp.GetPixel(3, 5));

@@ -179,7 +179,7 @@ namespace PrismPPC
             foreach (string subDir1 in subDirs1)
             {
              
-                l = subDir1.LastIndexOf(@"\");
+                l = subDir1.LastIndexOfAny(@"\/".ToCharArray());
                 if (l >= 0)
                     itemName = subDir1.Substring(l + 1);
                 else
@@ -192,7 +192,7 @@ namespace PrismPPC
 
                  // Tree images 2 and 3 are for normal and temporary-attribute folders, while the
                  // selected image uses 0 and 1.
-                 tn1.ImageIndex =  2+DetectImageIndex(subDir1);
+                 tn1.ImageIndex =  2+DetectImageIndex(target + itemName);
 
                  String[] subDirs2 = Directory.GetDirectories(target + itemName + '\\');
 
@@ -234,7 +234,7 @@ namespace PrismPPC
 
             FolderTView.PathSeparator = @"\";
 
-            ProcessDirectory(tn0, tn0.FullPath + @"\");
+            ProcessDirectory(tn0, @"\" + tn0.FullPath + @"\");
            
         }
 
@@ -259,7 +259,7 @@ namespace PrismPPC
             if (tn.FullPath != "")
             {
                 FolderTView.PathSeparator = @"\";
-                FolderName = tn.FullPath + @"\";
+                FolderName = FolderTView.PathSeparator + tn.FullPath + @"\";
                 menuItem2.Enabled = true;
                 // The leading separator makes the path absolute for DetectImageIndex.
                 FolderTView.SelectedImageIndex = DetectImageIndex(FolderTView.PathSeparator+tn.FullPath);

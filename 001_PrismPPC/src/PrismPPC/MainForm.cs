@@ -146,9 +146,9 @@ namespace PrismPPC
         public bool GPSID = false, GPSLogging = false;
         public StreamWriter GPSLogStream = null;
         public StreamWriter UtsiLogStream = null;
-        public System.String GPSLogDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
-        public System.String HomeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
-        public System.String DataDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
+        public System.String GPSLogDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+        public System.String HomeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+        public System.String DataDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
         public System.String GPSLogExtension = "txt";
 
         public double Permitivity = 5.0;
@@ -648,10 +648,10 @@ namespace PrismPPC
 					BlueToothBaudRate = Convert.ToInt32(Registry.GetValue(keyName, "BlueToothBaudRate", 4800));
 					GPSLogDir = Convert.ToString(Registry.GetValue(keyName, "GPSLogDir", GPSLogDir));
 					if (GPSLogDir == "")
-						GPSLogDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
+						GPSLogDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\";
 					DataDir = Convert.ToString(Registry.GetValue(keyName, "DataDir", DataDir));
 					if (DataDir == "")
-						DataDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
+						DataDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) + "\\";
 					ZeroPoint = Convert.ToDouble(Registry.GetValue(keyName, "ZeroPoint", ZeroPoint));
 					Permitivity = Convert.ToDouble(Registry.GetValue(keyName, "Permitivity", 5));
 					ChangePermitivity(this.Permitivity);
@@ -683,8 +683,8 @@ namespace PrismPPC
                 this.GPSEnabled=false;
                 this.GPSID=false;
                 this.BlueToothBaudRate=4800;
-                this.GPSLogDir=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)+"\\";
-                this.DataDir=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)+"\\";
+                this.GPSLogDir=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)+"\\";
+                this.DataDir=System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)+"\\";
                 this.ZeroPoint=-350.0/1000;
                 this.Permitivity=5.0;
                 ChangePermitivity(this.Permitivity);

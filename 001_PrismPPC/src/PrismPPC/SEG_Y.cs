@@ -212,7 +212,7 @@ namespace PrismPPC
 		   		}
 
 			// Fixed bytes placed near the end of the text header when GPS positioning is on.
-			if ((MF.Positioning & TPositioning.Gps) > 0)
+			if ((MF.Positioning & PositioningStatus.GPS) > 0)
 				{
 				Buf[3116] = 68;
 				Buf[3117] = 32;
@@ -468,7 +468,7 @@ namespace PrismPPC
 				Buf[71] = (byte)((z & 0xff00)>>8);
 				//#73	X Source Location in METERS (Reprsented
 				//in Integer)
-				if ((MF.Positioning & TPositioning.OdometerTrigger) > 0)
+				if ((MF.Positioning & PositioningStatus.Wheel) > 0)
 					{	//it's one-way data only with tape counter
 					// OffsetX builds up a running distance in millimetres across calls: forward
 					// traces add TraceDistance*1000 and backward traces subtract it. Without an
@@ -505,7 +505,7 @@ namespace PrismPPC
 						}
 					}
 				//writing GPS/odometer/velocity values
-				if ((MF.Positioning & TPositioning.Gps) > 0)
+				if ((MF.Positioning & PositioningStatus.GPS) > 0)
 					{
 					//writing x and y-source
 					b = BitConverter.GetBytes((float)MF.GPSLonNum);

@@ -150,6 +150,10 @@ namespace PrismPPC
         /// </summary>
         Discharged,
 
+        /// <summary>
+        /// No battery reading has been taken yet.
+        /// </summary>
+        Unknown,
     };
 
     static class NativeMethods

@@ -170,7 +170,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay0)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)SystemSound.AsteriskBeep);
+                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }
@@ -181,7 +181,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay5)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)SystemSound.AsteriskBeep);
+                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }
@@ -192,7 +192,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay10)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)SystemSound.AsteriskBeep);
+                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }

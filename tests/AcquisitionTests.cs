@@ -16,7 +16,7 @@ namespace Tests
 		static Random rnd = new Random();
 
 		// MainForm.IPPort is a short, so the port is taken below 32768.
-		static int FreePort()
+		public static int FreePort()
 		{
 			while (true)
 			{

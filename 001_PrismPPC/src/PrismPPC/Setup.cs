@@ -628,6 +628,7 @@ namespace PrismPPC
 		private void Setup_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			if (ADT != null) ADT.RequestStop();
+			SetPositioning();
 			ControlUnit.SaveSettings();
 		}
 

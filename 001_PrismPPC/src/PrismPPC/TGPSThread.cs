@@ -61,6 +61,8 @@ namespace PrismPPC
             gps.DeviceStateChanged += new DeviceStateChangedEventHandler(gps_DeviceStateChanged);
             // подписываемся на событие получения новой информации с GPS
             gps.LocationChanged += new LocationChangedEventHandler(gps_LocationChanged);
+            // The form is never shown; its handle lets the driver's events Invoke onto this thread.
+            CreateHandle();
         }
 
         /// <summary>

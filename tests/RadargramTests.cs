@@ -1,0 +1,78 @@
+extern alias acq;
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Rectangle = System.Drawing.Rectangle;
+using acq::PrismPPC;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>Lets a test tap, double tap and drag on the main window.</summary>
+	public class TapMainForm : MainForm
+	{
+		public void Down(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+		public void Tap(int x, int y) { Down(x, y); OnClick(EventArgs.Empty); OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+		public void DoubleTap(int x, int y) { Down(x, y); OnDoubleClick(EventArgs.Empty); }
+		public void Drag(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+		public string Message() { return ((string[])typeof(TWarning).GetField("WarningsStr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Warning))[3]; }
+	}
+
+	public class RadargramTests
+	{
+		[Fact]
+		public void DepthReadoutZeroPointDragAndHyperbola()
+		{
+			ControlUnitStub unit = new ControlUnitStub();
+			unit.Name = "DOUBLE1";
+			int port = AcquisitionTests.FreePort();
+			unit.Start(port);
+			Registry.SetValue(MainForm.keyName, "IPAddress", "127.0.0.1");
+			Gui.Run(delegate { TapMainForm f = new TapMainForm(); f.IPPort = (short)port; return f; }, delegate (TapMainForm mf)
+			{
+				Assert.True(Gui.Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed && mf.TimeRange > 0; }, 20), "connected");
+				Rectangle r = mf.LeftScaleRect;
+
+				// A8: a tap halfway down reads the depth there, from the time range and permittivity.
+				mf.Tap(r.Right + 50, r.Y + r.Height / 2);
+				double eps = mf.Permitivity, y = mf.TimeRange * 0.5 + mf.ZeroPoint / (0.15 / Math.Sqrt(eps));
+				double c = 0.35 * Math.Sqrt(eps) / 3e8 * 1e9;
+				double depth = y > 0 ? Math.Sqrt(y * y + 2 * y * c) * 0.15 / Math.Sqrt(eps) : 0;
+				Assert.Equal("Depth is " + depth.ToString("F"), mf.Message());
+
+				// A9: double tap on the left scale, drag 20 pixels down: the zero point moves up.
+				double zero = mf.ZeroPoint;
+				mf.DoubleTap(r.X + 5, r.Y + 40);
+				Assert.True(mf.AllowLeftScaleMoving);
+				mf.Drag(r.X + 5, r.Y + 60);
+				Assert.Equal(zero - 20 * mf.MaxDepth / r.Height, mf.ZeroPoint, 6);
+				Assert.False(mf.AllowLeftScaleMoving);
+
+				// A10: double tap draws a hyperbola, a tap moves its branch and shows the
+				// permittivity; the left button applies it, the depth scale changes with it.
+				mf.DoubleTap(r.Right + 100, r.Y + 100);
+				Assert.True(mf.AllowHyperbolaDrawing);
+				Assert.StartsWith("Permitivity is " + eps.ToString("F"), mf.Message());
+				mf.Tap(r.Right + 140, r.Y + 140);
+				string shown = mf.Message().Substring("Permitivity is ".Length);
+				Assert.NotEqual(eps.ToString("F"), shown);
+				double maxDepth = mf.MaxDepth;
+				mf.Tap(r.Right + 100 - 32 + 5, r.Y + 100 - 37 + 5);
+				Assert.False(mf.AllowHyperbolaDrawing);
+				Assert.Equal(shown, mf.Permitivity.ToString("F"));
+				Assert.Equal(mf.TimeRange * 0.15 / Math.Sqrt(mf.Permitivity), mf.MaxDepth, 6);
+				Assert.NotEqual(maxDepth, mf.MaxDepth);
+
+				// The right button closes a hyperbola and changes nothing.
+				eps = mf.Permitivity;
+				mf.DoubleTap(r.Right + 100, r.Y + 100);
+				mf.Tap(r.Right + 140, r.Y + 160);
+				mf.Tap(r.Right + 100 + 5, r.Y + 100 - 37 + 5);
+				Assert.False(mf.AllowHyperbolaDrawing);
+				Assert.Equal(eps, mf.Permitivity);
+			});
+			unit.Stop();
+		}
+	}
+}

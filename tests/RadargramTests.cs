@@ -36,7 +36,7 @@ namespace Tests
 
 				// A8: a tap halfway down reads the depth there, from the time range and permittivity.
 				mf.Tap(r.Right + 50, r.Y + r.Height / 2);
-				double eps = mf.Permitivity, y = mf.TimeRange * 0.5 + mf.ZeroPoint / (0.15 / Math.Sqrt(eps));
+				double eps = mf.Permitivity, y = mf.TimeRange * (double)(r.Height / 2) / r.Height + mf.ZeroPoint / (0.15 / Math.Sqrt(eps));
 				double c = 0.35 * Math.Sqrt(eps) / 3e8 * 1e9;
 				double depth = y > 0 ? Math.Sqrt(y * y + 2 * y * c) * 0.15 / Math.Sqrt(eps) : 0;
 				Assert.Equal("Depth is " + depth.ToString("F"), mf.Message());

@@ -47,6 +47,12 @@ namespace Tests
 			lock (unit.Received) return unit.Received.FindLast(delegate (string c) { return c.StartsWith("T "); });
 		}
 
+		// The unit has answered "W" and the first tune has been sent.
+		public static bool Connected(MainForm mf)
+		{
+			return Gui.Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed && mf.TimeRange > 0 && !mf.RecThrdObj.SendTransmitterMessage; }, 20);
+		}
+
 		// Runs the program as a user starts it: splash, main window, connect on first show.
 		public static void Start(int port, Action<MainForm> steps)
 		{
@@ -63,7 +69,7 @@ namespace Tests
 			unit.Start(port);
 			Start(port, delegate (MainForm mf)
 			{
-				Assert.True(Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed; }, 20), "wait 1");
+				Assert.True(Connected(mf), "connected");
 				Assert.Equal(TGPRUnitType.DOUBLE9, mf.SetupDlg.ControlUnit.UnitType);
 				// A tune asked for while the previous one is still being sent is dropped, as a
 				// user's next change comes after the unit answered.
@@ -100,7 +106,7 @@ namespace Tests
 			unit.Start(port);
 			Start(port, delegate (MainForm mf)
 			{
-				Assert.True(Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed; }, 20), "wait 6");
+				Assert.True(Connected(mf), "connected");
 				mf.RecThrdObj.TransmitterMessage = "P1";
 				mf.RecThrdObj.SendTransmitterMessage = true;
 				mf.SetupThrd = System.Threading.Thread.CurrentThread;
@@ -126,7 +132,7 @@ namespace Tests
 			unit.Start(port);
 			Start(port, delegate (MainForm mf)
 			{
-				Assert.True(Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed; }, 20), "wait 9");
+				Assert.True(Connected(mf), "connected");
 				mf.SetupDlg.LoadControls();
 				mf.SetupDlg.TimeRangeCombo.SelectedItem = 300;
 				mf.SetupDlg.GainPointsCombo.SelectedItem = 5;
@@ -138,7 +144,7 @@ namespace Tests
 			});
 			Start(port, delegate (MainForm again)
 			{
-				Assert.True(Wait(delegate { return again.RecThrdObj != null && again.RecThrdObj.WhoIsed; }, 20), "wait 10");
+				Assert.True(Connected(again), "connected");
 				Assert.Equal(300, again.SetupDlg.ControlUnit.TimeRange);
 				Assert.Equal(5, again.SetupDlg.ControlUnit.Gain.GainPointsCount);
 				Assert.Equal(40, again.SetupDlg.ControlUnit.Gain.GainPoints[4]);

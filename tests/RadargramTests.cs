@@ -31,7 +31,7 @@ namespace Tests
 			Registry.SetValue(MainForm.keyName, "IPAddress", "127.0.0.1");
 			Gui.Run(delegate { TapMainForm f = new TapMainForm(); f.IPPort = (short)port; return f; }, delegate (TapMainForm mf)
 			{
-				Assert.True(Gui.Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed && mf.TimeRange > 0; }, 20), "connected");
+				Assert.True(AcquisitionTests.Connected(mf), "connected");
 				Rectangle r = mf.LeftScaleRect;
 
 				// A8: a tap halfway down reads the depth there, from the time range and permittivity.

@@ -27,7 +27,7 @@ namespace Tests
 		// Start, two marks, Stop: the file is finished and reads back in the viewer.
 		static void Survey(MainForm mf, ControlUnitStub unit, int marks)
 		{
-			Assert.True(Gui.Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed && !mf.RecThrdObj.SendTransmitterMessage; }, 20), "connected");
+			Assert.True(AcquisitionTests.Connected(mf), "connected");
 			Click(mf, "StartMenu");
 			Assert.Equal(ProcessStatus.Running, mf.Process);
 			for (int m = 0; m < marks; m++)
@@ -128,7 +128,7 @@ namespace Tests
 						if (c is Button && c.Text.Contains("No")) ((Button)c).PerformClick();
 					return true;
 				});
-				Assert.True(Gui.Wait(delegate { return mf.RecThrdObj != null && mf.RecThrdObj.WhoIsed && !mf.RecThrdObj.SendTransmitterMessage; }, 20), "connected");
+				Assert.True(AcquisitionTests.Connected(mf), "connected");
 				Click(mf, "StartMenu");
 				Assert.Equal(ProcessStatus.Running, mf.Process);
 				Assert.Null(mf.OutputFile);

@@ -12,12 +12,12 @@ namespace Tests
 {
 	public class SurveyTests
 	{
-		static void Click(MainForm mf, string menu)
+		internal static void Click(MainForm mf, string menu)
 		{
 			((MenuItem)mf.GetType().GetField(menu, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mf)).PerformClick();
 		}
 
-		static string NewFolder()
+		internal static string NewFolder()
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "survey_" + Guid.NewGuid().ToString("N").Substring(0, 8)) + "/";
 			Directory.CreateDirectory(dir);

@@ -4,7 +4,7 @@ pseudo-terminal, as a receiver on a serial port would, moving north-east from a 
    gps-feeder.py LINK [LAT LON]    e.g. gps-feeder.py /tmp/gps0 55.5 37.25
 LINK becomes a symbolic link to the terminal: point the setting BlueToothPort at it. With a
 LINK that ends in .nmea the sentences are appended to that file instead (for GPSID_NMEA_SOURCE)."""
-import os, sys, time, datetime
+import os, sys, time, datetime, tty
 
 def dm(value, width):
     deg = int(abs(value)); minutes = (abs(value) - deg) * 60
@@ -24,6 +24,7 @@ if link.endswith(".nmea"):
     out = open(link, "a")
 else:
     master, slave = os.openpty()
+    tty.setraw(slave)
     if os.path.lexists(link): os.remove(link)
     os.symlink(os.ttyname(slave), link)
     out = os.fdopen(master, "w")

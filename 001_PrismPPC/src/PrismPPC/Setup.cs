@@ -61,7 +61,6 @@ namespace PrismPPC
 			ControlUnit.LoadSettings();
 			MyWidth = WavePBox.Width - 2 * XSpace;
 			ChHeight = WavePBox.Height - 2 * YSpace;
-			CanvasGraph = WavePBox.CreateGraphics();
 		}
 
 		private void InitializeComponent()
@@ -615,11 +614,13 @@ namespace PrismPPC
 
 		/// <summary>
 		/// Every showing starts with FirstRunning set, so the controls are filled once per showing.
+		/// The waveform's Graphics is taken per showing too: a closed dialog's window is gone.
 		/// </summary>
 		private void Setup_Activated(object sender, EventArgs e)
 		{
 			if (FirstRunning)
 			{
+				CanvasGraph = WavePBox.CreateGraphics();
 				LoadControls();
 				FirstRunning = false;
 			}

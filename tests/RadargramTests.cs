@@ -40,6 +40,8 @@ namespace Tests
 				double c = 0.35 * Math.Sqrt(eps) / 3e8 * 1e9;
 				double depth = y > 0 ? Math.Sqrt(y * y + 2 * y * c) * 0.15 / Math.Sqrt(eps) : 0;
 				Assert.Equal("Depth is " + depth.ToString("F"), mf.Message());
+				// With no survey drawing, the tap draws the message itself.
+				Assert.Equal(System.Drawing.Color.FromArgb(135, 206, 250).ToArgb(), mf.CanvasBmp.GetPixel(mf.WarningRect.X + 2, mf.WarningRect.Y + 2).ToArgb());
 
 				// A9: double tap on the left scale, drag 20 pixels down: the zero point moves up.
 				double zero = mf.ZeroPoint;
@@ -54,15 +56,20 @@ namespace Tests
 				mf.DoubleTap(r.Right + 100, r.Y + 100);
 				Assert.True(mf.AllowHyperbolaDrawing);
 				Assert.StartsWith("Permitivity is " + eps.ToString("F"), mf.Message());
-				mf.Tap(r.Right + 140, r.Y + 140);
+				mf.Tap(r.Right + 120, r.Y + 160);
 				string shown = mf.Message().Substring("Permitivity is ".Length);
-				Assert.NotEqual(eps.ToString("F"), shown);
-				double maxDepth = mf.MaxDepth;
+				// Two-way times (ns) at the apex and at the branch, 20 px aside and 60 px lower (the
+				// code adds a pixel to each): eps = c²(t1² - t0²)/(4x²).
+				double t0 = mf.TimeRange * (100.0 / r.Height - mf.ZeroPoint / mf.MaxDepth), t1 = t0 + mf.TimeRange * 61.0 / r.Height;
+				double x = 21 * mf.TraceDistance / mf.TraceInPixels;
+				Assert.Equal((0.09 * (t1 * t1 - t0 * t0) / (4 * x * x)).ToString("F"), shown);
+				double maxDepth = mf.MaxDepth, zeroPoint = mf.ZeroPoint;
 				mf.Tap(r.Right + 100 - 32 + 5, r.Y + 100 - 37 + 5);
 				Assert.False(mf.AllowHyperbolaDrawing);
 				Assert.Equal(shown, mf.Permitivity.ToString("F"));
 				Assert.Equal(mf.TimeRange * 0.15 / Math.Sqrt(mf.Permitivity), mf.MaxDepth, 6);
 				Assert.NotEqual(maxDepth, mf.MaxDepth);
+				Assert.Equal(zeroPoint * mf.MaxDepth / maxDepth, mf.ZeroPoint, 9);
 
 				// The right button closes a hyperbola and changes nothing.
 				eps = mf.Permitivity;
@@ -73,6 +80,24 @@ namespace Tests
 				Assert.Equal(eps, mf.Permitivity);
 			});
 			unit.Stop();
+		}
+
+		// The depth scale from -0.35 m (the default zero point) to 6.35 m over 536 pixels: 0.1 m
+		// steps keep small ticks 4 pixels apart, and big ticks fall on whole metres, 0 m at 28 px.
+		// A range too coarse for the step grows it by tens, then by whole multiples.
+		[Fact]
+		public unsafe void DepthScaleSteps()
+		{
+			TScale s = new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 536), -0.35, 6.35, 0.1);
+			Assert.Equal(0.1, s.Step, 9);
+			Assert.Equal(1.0, s.BigStep, 9);
+			fixed (byte* p = new byte[20 * 537 * 3])
+				s.DrawScale(p, 20, 60);
+			Assert.Equal(7, s.BigStepsQ);
+			Assert.InRange(s.BigSteps[0], 27, 29);
+			Assert.InRange(s.BigSteps[6], 507, 509);
+			s = new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 100), 0, 100, 0.1);
+			Assert.Equal(6.0, s.Step, 9);
 		}
 	}
 }

@@ -803,6 +803,8 @@ namespace PrismPPC
 
             this.gxBuffer=Graphics.FromImage(CanvasBmp);
             this.gxScale=Graphics.FromImage(ScaleBmp);
+            if(Hyperbola!=null)
+                this.Hyperbola=new THyperbola(this,new Rectangle(LeftScaleRect.Right,LeftScaleRect.Top,MyWidth,ChHeight));
         }
 
 		private void InitializeReceivingObjects()
@@ -1283,6 +1285,8 @@ namespace PrismPPC
 					this.AllowHyperbolaDrawing=true;
 					this.Hyperbola.SetStartPoint(this.MouseX0-this.LeftScaleRect.Right,this.MouseY0-this.LeftScaleRect.Y,this.Permitivity);
 					this.Hyperbola.DrawHyperbola();
+                    if(Process!=ProcessStatus.Running)
+                        Warning.DrawWarning(WarningRect.Left,WarningRect.Top,WarningRect.Width,WarningRect.Height);
                     CanvasGraph.DrawImage(CanvasBmp,this.LeftScaleRect.Right,0);
 				}
 			}
@@ -1351,6 +1355,12 @@ namespace PrismPPC
 
 				    tpoint = Y * 1e-009 * LightSpeed / 2 / System.Math.Sqrt(Permitivity);
 				    Warning.SetCustomMessage("Depth is " + tpoint.ToString("F"));
+				}
+				// Without a survey no draw loop shows the message, so it is drawn here.
+				if(Process!=ProcessStatus.Running)
+				{
+					Warning.DrawWarning(WarningRect.Left,WarningRect.Top,WarningRect.Width,WarningRect.Height);
+					CanvasGraph.DrawImage(CanvasBmp,this.LeftScaleRect.Right,0);
 				}
 			}
 

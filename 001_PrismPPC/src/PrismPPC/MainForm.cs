@@ -1330,6 +1330,8 @@ namespace PrismPPC
 				{
 					this.Hyperbola.Changebrench(this.MouseX0-this.LeftScaleRect.Right,this.MouseY0-this.LeftScaleRect.Y);
 					this.Hyperbola.DrawHyperbola();
+                    if(Process!=ProcessStatus.Running)
+                        Warning.DrawWarning(WarningRect.Left,WarningRect.Top,WarningRect.Width,WarningRect.Height);
                     CanvasGraph.DrawImage(CanvasBmp,this.LeftScaleRect.Right,0);
 
 				}
@@ -1355,12 +1357,12 @@ namespace PrismPPC
 
 				    tpoint = Y * 1e-009 * LightSpeed / 2 / System.Math.Sqrt(Permitivity);
 				    Warning.SetCustomMessage("Depth is " + tpoint.ToString("F"));
-				}
-				// Without a survey no draw loop shows the message, so it is drawn here.
-				if(Process!=ProcessStatus.Running)
-				{
-					Warning.DrawWarning(WarningRect.Left,WarningRect.Top,WarningRect.Width,WarningRect.Height);
-					CanvasGraph.DrawImage(CanvasBmp,this.LeftScaleRect.Right,0);
+				    // Without a survey no draw loop shows the message, so it is drawn here.
+				    if(Process!=ProcessStatus.Running)
+				    {
+					    Warning.DrawWarning(WarningRect.Left,WarningRect.Top,WarningRect.Width,WarningRect.Height);
+					    CanvasGraph.DrawImage(CanvasBmp,this.LeftScaleRect.Right,0);
+				    }
 				}
 			}
 

@@ -64,13 +64,15 @@ namespace Tests
 		public void StartIdentifiesTunesAndSetupChangesReachTheUnit()
 		{
 			ControlUnitStub unit = new ControlUnitStub();
-			unit.Name = "DOUBLE9";
+			unit.Name = "DUAL_10";
 			int port = FreePort();
 			unit.Start(port);
 			Start(port, delegate (MainForm mf)
 			{
 				Assert.True(Connected(mf), "connected");
-				Assert.Equal(TGPRUnitType.DOUBLE9, mf.SetupDlg.ControlUnit.UnitType);
+				Assert.Equal(TGPRUnitType.DUAL10, mf.SetupDlg.ControlUnit.UnitType);
+				// The stream is in step after the start-up tune: the unit's 12.5 V come through.
+				Assert.True(Wait(delegate { return Math.Abs(mf.Battery.BatteryValue - 12.5) < 0.05; }, 5), "battery");
 				// A tune asked for while the previous one is still being sent is dropped, as a
 				// user's next change comes after the unit answered.
 				Assert.True(Wait(delegate { return LastTune(unit) == mf.SetupDlg.ControlUnit.TuneCommand && !mf.RecThrdObj.SendTransmitterMessage; }, 5), "wait 2");
@@ -81,6 +83,7 @@ namespace Tests
 				Assert.Equal(4, mf.SetupDlg.SamplesCombo.Items.Count);
 				mf.SetupDlg.TimeRangeCombo.SelectedItem = 200;
 				Assert.True(Wait(delegate { return unit.TimeRange == 200 && !mf.RecThrdObj.SendTransmitterMessage; }, 5), "wait 3");
+				mf.SetupDlg.SamplesCombo.SelectedItem = 1024;
 				mf.SetupDlg.SamplesCombo.SelectedItem = 256;
 				Assert.True(Wait(delegate { return unit.Samples == 256 && mf.RxSamples == 256; }, 5), "wait 4");
 				// Frames of the new length still arrive after the change.
@@ -89,8 +92,13 @@ namespace Tests
 				mf.TracesArray.ClearArray();
 				Assert.True(Wait(delegate { return mf.TracesArray.TracesQ > 3; }, 5), "wait 5");
 				Assert.Equal(240, mf.TracesArray.Samples);
+				Assert.True(Wait(delegate { return Math.Abs(mf.Battery.BatteryValue - 12.5) < 0.05; }, 5), "battery after");
 				mf.Process = ProcessStatus.Initialized;
 				mf.SetupThrd = null;
+				// SETUP gives the battery gauge the room that TDrawThread.PolyExecute draws it in.
+				Gui.WhenOpen<Setup>(delegate (Setup sd) { sd.Close(); return true; });
+				mf.SetupDlg.ShowDialog();
+				Assert.True(mf.SetupDlg.MyWidth + mf.SetupDlg.XSpace >= mf.CoordRect.Width + mf.XSpace + mf.BatteryRect.Width);
 
 				// The activation check stays in force: the stand-in device has no identity.
 				Assert.False(mf.CheckIt());
@@ -112,12 +120,15 @@ namespace Tests
 				mf.SetupThrd = System.Threading.Thread.CurrentThread;
 				mf.Process = ProcessStatus.Running;
 				mf.SetupDlg.LoadControls();
+				double gain = mf.SetupDlg.ControlUnit.Gain.GainFunction[0];
 				IntPtr handle = mf.SetupDlg.Handle;
 				typeof(Setup).GetMethod("AutoButton_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(mf.SetupDlg, new object[] { null, null });
 				Assert.True(Wait(delegate { return mf.SetupDlg.ADT == null; }, 120), "wait 7");
 				int delay = mf.SetupDlg.ControlUnit.SelectedChannel.PulseDelay;
 				Assert.InRange(delay, 296, 304);
 				Assert.True(Wait(delegate { return unit.PulseDelay == delay; }, 5), "wait 8");
+				// The search's own flat gain is gone again from the curve applied to the trace.
+				Assert.Equal(gain, mf.SetupDlg.ControlUnit.Gain.GainFunction[0]);
 				mf.Process = ProcessStatus.Initialized;
 				mf.SetupThrd = null;
 			});

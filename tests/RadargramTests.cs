@@ -53,18 +53,21 @@ namespace Tests
 
 				// A10: double tap draws a hyperbola, a tap moves its branch and shows the
 				// permittivity; the left button applies it, the depth scale changes with it.
-				mf.DoubleTap(r.Right + 100, r.Y + 100);
+				mf.DoubleTap(r.Right + 100, r.Y + 200);
 				Assert.True(mf.AllowHyperbolaDrawing);
 				Assert.StartsWith("Permitivity is " + eps.ToString("F"), mf.Message());
-				mf.Tap(r.Right + 120, r.Y + 160);
+				mf.Tap(r.Right + 120, r.Y + 260);
 				string shown = mf.Message().Substring("Permitivity is ".Length);
 				// Two-way times (ns) at the apex and at the branch, 20 px aside and 60 px lower (the
 				// code adds a pixel to each): eps = c²(t1² - t0²)/(4x²).
-				double t0 = mf.TimeRange * (100.0 / r.Height - mf.ZeroPoint / mf.MaxDepth), t1 = t0 + mf.TimeRange * 61.0 / r.Height;
+				double t0 = mf.TimeRange * (200.0 / r.Height + mf.ZeroPoint / mf.MaxDepth), t1 = t0 + mf.TimeRange * 61.0 / r.Height;
 				double x = 21 * mf.TraceDistance / mf.TraceInPixels;
 				Assert.Equal((0.09 * (t1 * t1 - t0 * t0) / (4 * x * x)).ToString("F"), shown);
+				// With the zero point moved, the branch still runs through the tapped point.
+				System.Drawing.Point[] branch = (System.Drawing.Point[])typeof(THyperbola).GetField("Data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mf.Hyperbola);
+				Assert.InRange(branch[branch.Length / 2 + 20].Y, r.Y + 260 - 4, r.Y + 260 + 4);
 				double maxDepth = mf.MaxDepth, zeroPoint = mf.ZeroPoint;
-				mf.Tap(r.Right + 100 - 32 + 5, r.Y + 100 - 37 + 5);
+				mf.Tap(r.Right + 100 - 32 + 5, r.Y + 200 - 37 + 5);
 				Assert.False(mf.AllowHyperbolaDrawing);
 				Assert.Equal(shown, mf.Permitivity.ToString("F"));
 				Assert.Equal(mf.TimeRange * 0.15 / Math.Sqrt(mf.Permitivity), mf.MaxDepth, 6);
@@ -73,9 +76,9 @@ namespace Tests
 
 				// The right button closes a hyperbola and changes nothing.
 				eps = mf.Permitivity;
-				mf.DoubleTap(r.Right + 100, r.Y + 100);
-				mf.Tap(r.Right + 140, r.Y + 160);
-				mf.Tap(r.Right + 100 + 5, r.Y + 100 - 37 + 5);
+				mf.DoubleTap(r.Right + 100, r.Y + 200);
+				mf.Tap(r.Right + 140, r.Y + 260);
+				mf.Tap(r.Right + 100 + 5, r.Y + 200 - 37 + 5);
 				Assert.False(mf.AllowHyperbolaDrawing);
 				Assert.Equal(eps, mf.Permitivity);
 			});

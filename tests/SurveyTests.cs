@@ -28,8 +28,11 @@ namespace Tests
 		static void Survey(MainForm mf, ControlUnitStub unit, int marks)
 		{
 			Assert.True(AcquisitionTests.Connected(mf), "connected");
+			int on = unit.Received.FindAll(delegate (string c) { return c == "P1"; }).Count;
 			Click(mf, "StartMenu");
 			Assert.Equal(ProcessStatus.Running, mf.Process);
+			// The transmitter is switched on, not overwritten by the tune that follows.
+			Assert.True(Gui.Wait(delegate { lock (unit.Received) return unit.Received.FindAll(delegate (string c) { return c == "P1"; }).Count > on; }, 5), "P1");
 			for (int m = 0; m < marks; m++)
 			{
 				int q = mf.TracesArray.TracesQ;
@@ -106,6 +109,41 @@ namespace Tests
 				r.CloseFile();
 				// The viewer sums the length travelled, 0.1 m a trace.
 				Assert.Equal(0.1 * n, r.Distance, 3);
+			});
+			unit.Stop();
+		}
+
+		// With only IPAddress set the wheel is on and positions the traces; turning the wheel while
+		// SETUP is open adds no distance to the next survey.
+		[Fact]
+		public void WheelSurveyAfterSetupStartsFromItsOwnTraces()
+		{
+			ControlUnitStub unit = new ControlUnitStub();
+			int port = AcquisitionTests.FreePort();
+			unit.Start(port);
+			using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\PrismMobile"))
+				foreach (string name in new string[] { "WheelEnabled", "Positioning" })
+					k.DeleteValue(name, false);
+			AcquisitionTests.Start(port, delegate (MainForm mf)
+			{
+				Assert.True(mf.WheelEnabled);
+				Assert.Equal(PositioningStatus.Wheel, mf.Positioning);
+				mf.DataDir = NewFolder();
+				mf.AskFileSave = false;
+				Assert.True(AcquisitionTests.Connected(mf), "connected");
+				Gui.WhenOpen<Setup>(delegate (Setup sd)
+				{
+					Gui.Wait(delegate { return false; }, 2);
+					sd.Close();
+					return true;
+				});
+				Click(mf, "SetupMenu");
+				// The wheel stands still during the survey: no trace is due.
+				unit.WheelStep = 0;
+				Click(mf, "StartMenu");
+				Gui.Wait(delegate { return false; }, 2);
+				Assert.Equal(0, mf.TracesArray.TracesQ);
+				Click(mf, "StopMenu");
 			});
 			unit.Stop();
 		}

@@ -655,7 +655,7 @@ namespace PrismPPC
 					ZeroPoint = Convert.ToDouble(Registry.GetValue(keyName, "ZeroPoint", ZeroPoint));
 					Permitivity = Convert.ToDouble(Registry.GetValue(keyName, "Permitivity", 5));
 					ChangePermitivity(this.Permitivity);
-					Positioning = (PositioningStatus)Convert.ToInt16(Registry.GetValue(keyName, "Positioning", 1));
+					Positioning = (PositioningStatus)Convert.ToInt16(Registry.GetValue(keyName, "Positioning", 2));
 					AskFileSave = Convert.ToBoolean(Registry.GetValue(keyName, "AskFileSave", 0));
 					Mask = Convert.ToString(Registry.GetValue(keyName, "Mask", Mask));
 					Extention = Convert.ToString(Registry.GetValue(keyName, "Extention", Extention));

@@ -270,13 +270,16 @@ namespace PrismPPC
 		#region Unit
 		/// <summary>
 		/// Sends the unit's tune command through the receiving thread, as TAutoDelayThread.Tune
-		/// does, and applies the settings to the traces.
+		/// does, and applies the settings to the traces. A command still pending, such as Start's
+		/// "P1", goes first. The settings apply before the command has gone, so the thread reads
+		/// the frames after the reply at the new size.
 		/// </summary>
 		public void Tune()
 		{
 			TReceiveThread r = MF.RecThrdObj;
 			if (r != null && r.Connected)
 			{
+				WaitSent(r);
 				r.TransmitterMessage = ControlUnit.TuneCommand;
 				r.NeedSynchro = ControlUnit.NeedSynchro;
 				if (ControlUnit.NeedSynchro)
@@ -287,6 +290,17 @@ namespace PrismPPC
 				r.SendTransmitterMessage = true;
 			}
 			MF.ApplySetupSettings(ControlUnit);
+		}
+
+		// Pumps the dialog's events until the receiving thread has written its command, 5 s at most.
+		private static void WaitSent(TReceiveThread r)
+		{
+			DateTime start = DateTime.Now;
+			while (r.SendTransmitterMessage && (DateTime.Now - start).TotalSeconds < 5)
+			{
+				Application.DoEvents();
+				Thread.Sleep(1);
+			}
 		}
 
 		/// <summary>
@@ -304,12 +318,7 @@ namespace PrismPPC
 			r.NeedZeroTuneAfterReply = true;
 			r.SendTransmitterMessage = true;
 			r.NotWhoIsed = false;
-			DateTime start = DateTime.Now;
-			while (r.SendTransmitterMessage && (DateTime.Now - start).TotalSeconds < 5)
-			{
-				Application.DoEvents();
-				Thread.Sleep(1);
-			}
+			WaitSent(r);
 			TGPRUnitType ut;
 			if (r.SendTransmitterMessage || r.CommandReply == null || !UnitTypeOf(r.CommandReply, out ut))
 				return false;
@@ -620,6 +629,11 @@ namespace PrismPPC
 		{
 			if (FirstRunning)
 			{
+				// TDrawThread.PolyExecute puts the battery gauge where the main window has it, so
+				// the waveform gets the main window's width.
+				Width = MF.Width;
+				WavePBox.Width = ClientSize.Width;
+				MyWidth = WavePBox.Width - 2 * XSpace;
 				CanvasGraph = WavePBox.CreateGraphics();
 				LoadControls();
 				FirstRunning = false;

@@ -36,9 +36,9 @@ namespace PrismPPC
 			ControlUnit.REGIME = REGIME;
 			ControlUnit.SelectedChannel.SelectedHPF = SelectedHPF;
 			ControlUnit.SelectedChannel.PulseDelay = t_DELAY;
-			ControlUnit.Gain.GainPointsCount = GainPointsCount;
 			ControlUnit.Gain.GainPoints[0] = GainPoints0;
 			ControlUnit.Gain.GainPoints[1] = GainPoints1;
+			ControlUnit.Gain.GainPointsCount = GainPointsCount;
 			}//---SetBackSettings() End---
 		}//---TControlUnitExchange Class End---
 }//---namespace PrismPPC End---

@@ -100,7 +100,7 @@ namespace PrismPPC
 
             DepthOffset = MF.ZeroPoint / MF.MaxDepth * DepthInM;
             HeadDepthInYPoints = (double)HeadPoint.Y / HyperbolaRect.Height * DepthInM;
-            HeadDepthInYPoints -= DepthOffset;
+            HeadDepthInYPoints += DepthOffset;
             DiffDepth = ((double)Math.Abs(HeadPoint.Y - BranchPoint.Y) + 1) / HyperbolaRect.Height * DepthInM;
             dx = (double)(Math.Abs(HeadPoint.X - BranchPoint.X) + 1) / HyperbolaRect.Width * WidthInM;
 

@@ -102,7 +102,9 @@ namespace PrismPPC
     //---------------------------------------------------------------------------------------------
     private bool WriteCommand()
     {
-        const int TIMEOUT = 9216;
+        // The reply follows the frames already waiting in the socket, so the search covers its
+        // receive buffer: 8192 bytes by .NET's default (plus 1024), far more under Mono on Linux.
+        int TIMEOUT = client.ReceiveBufferSize + 1024;
       byte[] msg;
       
       // Sending GUI command
@@ -264,6 +266,13 @@ namespace PrismPPC
                 cntr += bytesRead;
             } while (cntr < RxBuffer.Length);
 
+            // New settings mean this frame is of the old size: the buffers are rebuilt first.
+            if (RxSamples != MF.RxSamples)
+            {
+              restart = true;
+              break;
+            }
+
             if (MF.TracesArray.TracesQ == 0) MF.DrawThrdObj.HideWaitMode();
 
             #region Data processing
@@ -369,7 +378,6 @@ namespace PrismPPC
 
                 if ((int)CurNStacks >= MF.TracesArray.Stacking)
                 {
-                  SumWheelCounts += CurWheelCounts;
                     TTrace curTrace = null;
 
                   if (MF.SetupThrd != null || !MF.WheelEnabled)//! Linear mode
@@ -395,6 +403,7 @@ namespace PrismPPC
                   }
                   else//! Wheel mode
                   {
+                    SumWheelCounts += CurWheelCounts;
                     if (CurWheelCounts != 0)
                     {
                       if (Math.Abs(SumWheelCounts) < MF.PulsesPerTrace)//! If wheel countings are yet small
@@ -465,13 +474,6 @@ namespace PrismPPC
 
             // A short sleep between frames gives the other threads time to run.
             Thread.Sleep(5);
-            
-
-            if (RxSamples != MF.RxSamples)
-            {
-              restart = true;
-              break;
-            }
           }
           } while (restart);
           stream.Close();

@@ -55,6 +55,64 @@ namespace Tests
 			ew.Dispose();
 		}
 
+		static bool Dark(Bitmap b, Rectangle r)
+		{
+			for (int x = r.Left; x < r.Right; x++)
+				for (int y = r.Top; y < r.Bottom; y++)
+					if (b.GetPixel(x, y).R < 100) return true;
+			return false;
+		}
+
+		[Fact]
+		public void ShortProfileOpensWithBothScalesBelowTheToolbar()
+		{
+			// 60 traces 5 cm apart: 3 m, too short for a tick step taken from the length.
+			string file = SegyFile.Write(128, 60, 50, 5.0, new int[0]);
+			string text = Path.Combine(Path.GetDirectoryName(file), "TEXT.SGY");
+			File.WriteAllText(text, new string('x', 100));
+			Gui.Run(delegate { return new EWForm(file); }, delegate (EWForm ew)
+			{
+				ew.Refresh();
+				Control bar = (Control)Field(ew, "toolBar1");
+				Assert.True(ew.OutRect.Top > bar.Bottom && ew.LeftScaleRect.Top > bar.Bottom);
+				// The bottom scale numbers 1 m and 2 m; it ends at 3 m * 60 traces / bitmap width.
+				double px = ew.BottomScaleBmp.Width / (3.0 * 60 / ew.ProfRectInit.Width);
+				Assert.True(Dark(ew.BottomScaleBmp, new Rectangle((int)px - 6, 7, 12, 12)));
+				Assert.True(Dark(ew.BottomScaleBmp, new Rectangle((int)(2 * px) - 6, 7, 12, 12)));
+				// A file that is no profile leaves nothing to draw.
+				ew.OpenProfile(text, true);
+				Assert.Null(ew.Profile);
+				ew.Refresh();
+			});
+		}
+
+		// Numbers follow their ticks: from 1.5 the numbers are those from 0.5, 20 pixels further
+		// left, and from -2.5 those from -0.5, 40 pixels further right.
+		[Fact]
+		public unsafe void ScaleNumbersSitOnTheirTicks()
+		{
+			Func<double, Bitmap> draw = delegate (double min)
+			{
+				TScale s = new TScale(ScaleOrientation.soHorizontal, new Rectangle(0, 0, 200, 40), min, min + 10, 0.1, null);
+				fixed (byte* p = new byte[200 * 41 * 3])
+					s.DrawScale(p, 0, 600);
+				Bitmap bmp = new Bitmap(200, 40);
+				using (Graphics g = Graphics.FromImage(bmp))
+				{
+					g.Clear(Color.White);
+					s.DrawTextLabels(g, false);
+				}
+				return bmp;
+			};
+			Bitmap a = draw(0.5), b = draw(1.5), c = draw(-0.5), d = draw(-2.5);
+			for (int x = 0; x < 160; x++)
+				for (int y = 0; y < 40; y++)
+				{
+					Assert.Equal(a.GetPixel(x + 20, y), b.GetPixel(x, y));
+					Assert.Equal(c.GetPixel(x, y), d.GetPixel(x + 40, y));
+				}
+		}
+
 		[Fact]
 		public void OpenWalksFromRootAndOpensPickedFile()
 		{
@@ -170,6 +228,50 @@ namespace Tests
 			ew.FitToScreen_Click();
 			Assert.Equal(0, ew.TraceFrom);
 			Assert.Equal(1000, ew.TraceTo);
+			ew.Dispose();
+		}
+
+		[Fact]
+		public void ActualSizeFillsTheRectangleOfItsScales()
+		{
+			// 128 samples, fewer than the output has rows; the layer is at sample 64.
+			string file = SegyFile.Write(128, 600, 50, 5.0, new int[0]);
+			Gui.Run(delegate { return new EWForm(file); }, delegate (EWForm ew)
+			{
+				ew.ActualSize_Click();
+				Bitmap shot = new Bitmap(ew.ClientSize.Width, ew.ClientSize.Height);
+				ew.CanvasGraph = Graphics.FromImage(shot);
+				ew.Refresh();
+				Rectangle r = ew.OutRect;
+				Assert.Equal(ew.InitialPalette.PaletteData[127].PaletteColor.ToArgb(), shot.GetPixel(r.X + 10, r.Bottom - 3).ToArgb());
+				Assert.True(Dark(shot, new Rectangle(r.X + 10, r.Y + r.Height / 2 - 2, 1, 5)));
+			});
+		}
+
+		[Fact]
+		public void NewPaletteStopLandsMidwayBetweenItsNeighbours()
+		{
+			EWForm ew = new EWForm("");
+			ew.InitialPalette.Assign(new TPaletteColor(Color.Red, 100), 3);
+			ew.InitialPalette.Assign(new TPaletteColor(Color.Blue, 200), 7);
+			int slider = 0;
+			Gui.WhenOpen<PaletteDialog>(delegate (PaletteDialog pd)
+			{
+				if (Field(pd, "ColorCBoxes") == null) return false;
+				// Stop 6 is picked, then ticked.
+				MethodInfo pick = typeof(PaletteDialog).GetMethod("ColorButton1_Click_1", BindingFlags.NonPublic | BindingFlags.Instance);
+				MethodInfo tick = typeof(PaletteDialog).GetMethod("ColorCBox1_Click_1", BindingFlags.NonPublic | BindingFlags.Instance);
+				pick.Invoke(pd, new object[] { Field(pd, "ColorButton6"), null });
+				CheckBox box = (CheckBox)Field(pd, "ColorCBox6");
+				box.Checked = true;
+				tick.Invoke(pd, new object[] { box, null });
+				slider = ((TrackBar)Field(pd, "PalleteTBar")).Value;
+				pd.DialogResult = DialogResult.OK;
+				return true;
+			});
+			ew.Palette_Click();
+			Assert.Equal(150, (int)((TPaletteColor)ew.InitialPalette.PaletteColors.GetForce(5)).Position);
+			Assert.Equal(255 - 150, slider);
 			ew.Dispose();
 		}
 

@@ -29,7 +29,7 @@ public class TScale{
 		Height = rect.Height;
 		dpx = max - min;
 		if (step <= 0){
-			if ((max - min) >= 1.0) step /= 10.0;			
+			step = 0.1;
 		}
 		if (soType == ScaleOrientation.soHorizontal) {
 			BigSteps = new int[Width];
@@ -188,9 +188,9 @@ public class TScale{
 			if (this.Min == 0)
 				dv = 0;
 			else if (this.Min > 0)
-				dv = (int)this.Min + (int)BigStep;
+				dv = (int)Math.Round(this.Min - this.Min % BigStep + BigStep);
 			else
-				dv = (int)this.Min;
+				dv = (int)Math.Round(this.Min - this.Min % BigStep);
 			for (i = 0; i < BigStepsQ; i++) {
 				s = dv.ToString("G");
 				ts = gxBuffer.MeasureString(s, f);
@@ -258,9 +258,9 @@ public class TScale{
 			if (this.Min == 0)
 				dv = 0;
 			else if (this.Min > 0)
-				dv = (int)this.Min + (int)BigStep;
+				dv = (int)Math.Round(this.Min - this.Min % BigStep + BigStep);
 			else
-				dv = (int)this.Min;
+				dv = (int)Math.Round(this.Min - this.Min % BigStep);
 			for (i = 0; i < BigStepsQ; i++) {
 				s = dv.ToString("G");
 				ts = gxBuffer.MeasureString(s, f);

@@ -302,7 +302,8 @@ namespace EasyView
 			// Output width is kept to a multiple of 4 so that 24 bpp rows of the same width have
 			// no padding, and numBytes equals the real buffer size.
 			MyWidth			= 4 * (MyWidth / 4);
-			ClientHeight	= this.ClientSize.Height;
+			// Under Mono the toolbar takes the top of the client area, so the output starts below it.
+			ClientHeight	= this.ClientSize.Height - toolBar1.Height;
 			// MyHeight can go to zero or below on a very small client area. Creating the bitmaps
 			// would then throw.
 			MyHeight		= ClientHeight - ScaleHeight - BorderWidth * 2;
@@ -331,9 +332,9 @@ namespace EasyView
 
 			// Рамки
 			CanvasRect		= new System.Drawing.Rectangle(0, 0, ClientWidth, ClientHeight);
-			OutRect			= new System.Drawing.Rectangle(ScaleWidth + BorderWidth, BorderWidth, MyWidth, MyHeight);
-			BottomScaleRect	= new System.Drawing.Rectangle(ScaleWidth + BorderWidth, MyHeight + BorderWidth + 1, MyWidth, ScaleHeight);
-			LeftScaleRect	= new System.Drawing.Rectangle(BorderWidth, BorderWidth, ScaleWidth, MyHeight);
+			OutRect			= new System.Drawing.Rectangle(ScaleWidth + BorderWidth, toolBar1.Height + BorderWidth, MyWidth, MyHeight);
+			BottomScaleRect	= new System.Drawing.Rectangle(ScaleWidth + BorderWidth, toolBar1.Height + MyHeight + BorderWidth + 1, MyWidth, ScaleHeight);
+			LeftScaleRect	= new System.Drawing.Rectangle(BorderWidth, toolBar1.Height + BorderWidth, ScaleWidth, MyHeight);
 
 			// The overview sits in the bottom-right corner, overlapping the output and the bottom
 			// scale. ZoomWinRect is inset by 1 pixel inside its frame so the frame border does not
@@ -540,9 +541,8 @@ namespace EasyView
 					// Минус потерянную память!
 					System.GC.Collect();
 				}
-
+				else Profile = null;
 			}
-			else Profile = null;
 		}
 
 		private void EWForm_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
@@ -554,7 +554,12 @@ namespace EasyView
 				ProfRect.Y = SampleFrom;
 				ProfRect.Width = TraceTo - TraceFrom;
 				ProfRect.Height = SampleTo - SampleFrom;
-				CanvasGraph.DrawImage(ProfBmp, OutRect, ProfRect, GraphicsUnit.Pixel);
+				// Mono draws the image 1:1 in height when source and target are equally wide, so
+				// the stretch to OutRect is done by a transform.
+				CanvasGraph.TranslateTransform(OutRect.X, OutRect.Y);
+				CanvasGraph.ScaleTransform((float)OutRect.Width / ProfRect.Width, (float)OutRect.Height / ProfRect.Height);
+				CanvasGraph.DrawImage(ProfBmp, new Rectangle(0, 0, ProfRect.Width, ProfRect.Height), ProfRect, GraphicsUnit.Pixel);
+				CanvasGraph.ResetTransform();
 				CanvasGraph.DrawRectangle(new Pen(Color.Black), OutRect);
 
 				// А теперь вывод шкал глубин

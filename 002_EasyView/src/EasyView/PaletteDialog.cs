@@ -244,8 +244,8 @@ namespace EasyView
 					value = 255 - col.Position;
 				else
 				{
-					value = System.Convert.ToInt32((tMin - tMax) / 2);
-					col = new TPaletteColor(ColorButtons[ie].BackColor, (Byte)value);
+					value = System.Convert.ToInt32((tMin + tMax) / 2);
+					col = new TPaletteColor(ColorButtons[ie].BackColor, (Byte)(255 - value));
 				}
 
 				// A stop takes the colour of its button, which may have been picked while the stop

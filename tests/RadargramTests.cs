@@ -63,9 +63,10 @@ namespace Tests
 				double t0 = mf.TimeRange * (200.0 / r.Height + mf.ZeroPoint / mf.MaxDepth), t1 = t0 + mf.TimeRange * 61.0 / r.Height;
 				double x = 21 * mf.TraceDistance / mf.TraceInPixels;
 				Assert.Equal((0.09 * (t1 * t1 - t0 * t0) / (4 * x * x)).ToString("F"), shown);
-				// With the zero point moved, the branch still runs through the tapped point.
+				// With the zero point moved, the branch still runs through the tapped point (one
+				// pixel further, as the fit counts it).
 				System.Drawing.Point[] branch = (System.Drawing.Point[])typeof(THyperbola).GetField("Data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mf.Hyperbola);
-				Assert.InRange(branch[branch.Length / 2 + 20].Y, r.Y + 260 - 4, r.Y + 260 + 4);
+				Assert.InRange(branch[branch.Length / 2 + 21].Y, r.Y + 261 - 2, r.Y + 261 + 1);
 				double maxDepth = mf.MaxDepth, zeroPoint = mf.ZeroPoint;
 				mf.Tap(r.Right + 100 - 32 + 5, r.Y + 200 - 37 + 5);
 				Assert.False(mf.AllowHyperbolaDrawing);

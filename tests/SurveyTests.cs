@@ -28,11 +28,12 @@ namespace Tests
 		static void Survey(MainForm mf, ControlUnitStub unit, int marks)
 		{
 			Assert.True(AcquisitionTests.Connected(mf), "connected");
-			int on = unit.Received.FindAll(delegate (string c) { return c == "P1"; }).Count;
+			Func<int> switchedOn = delegate { lock (unit.Received) return unit.Received.FindAll(delegate (string c) { return c == "P1"; }).Count; };
+			int on = switchedOn();
 			Click(mf, "StartMenu");
 			Assert.Equal(ProcessStatus.Running, mf.Process);
 			// The transmitter is switched on, not overwritten by the tune that follows.
-			Assert.True(Gui.Wait(delegate { lock (unit.Received) return unit.Received.FindAll(delegate (string c) { return c == "P1"; }).Count > on; }, 5), "P1");
+			Assert.True(Gui.Wait(delegate { return switchedOn() > on; }, 5), "P1");
 			for (int m = 0; m < marks; m++)
 			{
 				int q = mf.TracesArray.TracesQ;

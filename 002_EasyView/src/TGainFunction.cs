@@ -45,7 +45,8 @@ public class TGainFunction {
 		}
 	}
 	public TGainFunction(int ms, int trs) {
-		timerangesamples = trs;
+		// As in MySamples, the time range is clamped to the sample count.
+		timerangesamples = (trs > ms) ? ms : trs;
 		mysamples = ms;
 		GainPoints = new TGainPoint[MaxGainPointsCount];
 		SavedGainPoints = new byte[4, MaxGainPointsCount];

@@ -155,9 +155,10 @@ public class TScale{
 	/// first.
 	/// </summary>
 	public void DrawTextLabels(Graphics gxBuffer, bool Frame) {
-		Font f;
+		Font f = null;
 		SizeF ts = new SizeF();
 		Pen p = new Pen(Color.Black, 1);
+		SolidBrush black = new SolidBrush(Color.Black);
 		int dy, dx, az, i;
 		int DrawCaption = (((Caption != null) && (Caption.Length > 0)) ? 1 : 0);
 		
@@ -181,10 +182,11 @@ public class TScale{
 			az = 7;
 			do {
 				az--;
+				if (f != null) f.Dispose();
 				f = new Font("Arial",az,FontStyle.Bold);
 				ts = gxBuffer.MeasureString(s, f);
 				dx = (int)(ts.Width + (ts.Height + 1) * DrawCaption);
-			} while (dx > (Width - 8));
+			} while (dx > (Width - 8) && az > 1);
 			if (this.Min == 0)
 				dv = 0;
 			else if (this.Min > 0)
@@ -197,7 +199,7 @@ public class TScale{
 				dy = (int)BigSteps[i] - ((int)ts.Height>>1);
 				if (dy < 0)
 					dy = 0;
-				gxBuffer.DrawString(s, f, new SolidBrush(Color.Black), new RectangleF((int)((Width - ts.Width - 7)), dy, (int)ts.Width, (int)ts.Height));
+				gxBuffer.DrawString(s, f, black, new RectangleF((int)((Width - ts.Width - 7)), dy, (int)ts.Width, (int)ts.Height));
 				dv += (int)BigStep;
 			}
 			//Caption
@@ -216,8 +218,9 @@ public class TScale{
 				r = new Rectangle(0, 0, dx, dy);
 				rr = new Rectangle(0, 0, dy, dx);
 
-				gm.FillRectangle(new SolidBrush(Color.White), r);
-				gm.DrawString(Caption, f, new SolidBrush(Color.Black),r);
+				using (SolidBrush white = new SolidBrush(Color.White))
+					gm.FillRectangle(white, r);
+				gm.DrawString(Caption, f, black, r);
 
 				bmData = bm.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 				Scan0 = bmData.Scan0;
@@ -245,16 +248,20 @@ public class TScale{
 				if (dx < 0)
 					dx = 0;
 				gxBuffer.DrawImage(bm1, 1, dx);
+				gm.Dispose();
+				bm.Dispose();
+				bm1.Dispose();
 			}
 		
 		}else {
 			az = 7;
 			do {
 				az--;
+				if (f != null) f.Dispose();
 				f = new Font("Arial",az,FontStyle.Bold);
 				ts = gxBuffer.MeasureString(s, f);
 				dy = (int)(ts.Height + (ts.Height + 1) * DrawCaption);
-			} while (dy > (this.Height - 8));
+			} while (dy > (this.Height - 8) && az > 1);
 			if (this.Min == 0)
 				dv = 0;
 			else if (this.Min > 0)
@@ -267,7 +274,7 @@ public class TScale{
 				dx = BigSteps[i] - ((int)ts.Width>>1);
 				if (dx<0)
 					dx = 0;
-				gxBuffer.DrawString(s, f, new SolidBrush(Color.Black), new RectangleF(dx, 7, (int)ts.Width, (int)ts.Height));
+				gxBuffer.DrawString(s, f, black, new RectangleF(dx, 7, (int)ts.Width, (int)ts.Height));
 				dv += (int)BigStep;
 			}
 			//Draw Caption...
@@ -275,8 +282,11 @@ public class TScale{
 				ts = gxBuffer.MeasureString(Caption, f);
 				dx = (int)(this.Width - ts.Width) >> 1;
 				if (dx < 0) dx = 0;
-				gxBuffer.DrawString(Caption, f, new SolidBrush(Color.Black), new RectangleF(dx, 8 + ts.Height, (int)ts.Width, (int)ts.Height));
+				gxBuffer.DrawString(Caption, f, black, new RectangleF(dx, 8 + ts.Height, (int)ts.Width, (int)ts.Height));
 			}
 		}
+		f.Dispose();
+		black.Dispose();
+		p.Dispose();
 	}
 }

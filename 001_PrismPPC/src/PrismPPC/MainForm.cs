@@ -759,11 +759,13 @@ namespace PrismPPC
             MyHeight=ClientHeight-YOffset-ScaleHeight-YTop;
             ChHeight=(int)((double)MyHeight/(double)(ChannelsQ))-YSpace;
 
+            if(gxBuffer!=null) gxBuffer.Dispose();
             if(CanvasBmp!=null) CanvasBmp.Dispose();
 		    CanvasBmp=new Bitmap(MyWidth,ClientHeight);
 
             numBytes=MyWidth*ClientHeight*3;
             
+            if(gxScale!=null) gxScale.Dispose();
             if(ScaleBmp!=null) ScaleBmp.Dispose();
             ScaleBmp=new Bitmap(ScaleWidth,ChHeight);
             ScaleBytes=ScaleWidth*ChHeight*3;
@@ -957,8 +959,9 @@ namespace PrismPPC
                 SetupThrd.Abort();			// Kill, if not responding
                 SetupThrd=null;
                 Process=ProcessStatus.Initialized;
-                CanvasGraph.FillRectangle(new SolidBrush(this.BackColor),
-                    new Rectangle(0,0,this.ClientSize.Width,this.ClientSize.Height));
+                using(SolidBrush back=new SolidBrush(this.BackColor))
+                    CanvasGraph.FillRectangle(back,
+                        new Rectangle(0,0,this.ClientSize.Width,this.ClientSize.Height));
                 ApplySetupSettings(this.SetupDlg.ControlUnit);
             }
 		}
@@ -1430,7 +1433,7 @@ namespace PrismPPC
                         indx=indx+FName1[st];
                         st++;
                     }
-                    st=Convert.ToInt16(indx);
+                    st=(indx.Length>0)?Convert.ToInt16(indx):0;
                     if(st>start_indx) start_indx=st;
                 }
             }
@@ -1518,7 +1521,7 @@ namespace PrismPPC
             int t=this.WaitPanel.Top;
             Process=ProcessStatus.Saving;
             ApplyMenuStatuss();
-            this.HideWaitPanel();
+            this.WaitPanel.Visible=false;
             this.WaitPanel.Width=this.Width-2*this.WaitPanel.Left;
             this.WaitPanel.Top=(this.Height-this.WaitPanel.Height)/2;
             if(h != this.WaitPanel.Width || t != this.WaitPanel.Top)

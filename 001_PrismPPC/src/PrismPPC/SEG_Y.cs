@@ -121,7 +121,8 @@ namespace PrismPPC
 			//it' not neccessary - just to prevent some problems
 			if (WriteTracesQueue != null)
 				WriteTracesQueue.Clear();
-			if (WriteTraceThrd != null)
+			// A thread that WriteHeader never started can't be joined.
+			if (WriteTraceThrd != null && WriteTraceThrd.ThreadState != ThreadState.Unstarted)
 				{
 				WriteTraceThrd.Join(100);
 				WriteTraceThrd.Abort();
@@ -160,20 +161,20 @@ namespace PrismPPC
 			byte[] b;
 			//write last textual info
 			double x = MF.Permitivity;
+			// A copy of the culture's number format, so the dot is set without touching the culture.
+			NumberFormatInfo nf = (NumberFormatInfo)CultureInfo.CurrentCulture.NumberFormat.Clone();
 			// Check if the number seperator is really a dot.
-			if (CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator != ".")
+			if (nf.NumberDecimalSeparator != ".")
 				{
 				//try to set the dot on
 				try 
 					{
-					// The permittivity below is printed with "F" under the current culture. This
-					// tries to force a dot separator; if the setter throws, the culture's own
-					// separator is written.
-					CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ".";
+					// The permittivity below is printed with "F" in this format, with a dot.
+					nf.NumberDecimalSeparator = ".";
 					}
-				catch (Exception ex) {}	// defperately try, but cannot guarantee the dot to be finite.
+				catch (Exception ex) {}	// the copy is writable, so the dot is always set.
 				}//---Main If End---
-			s1 = s1 + x.ToString("F")+"\r\n" +
+			s1 = s1 + x.ToString("F", nf)+"\r\n" +
 				"4. Any trace may have so-called mark (positive number). This mark\r\n" +
 				"   placed as unsigned integer (2 bytes) in 239 and 240-th bytes of Trace Header.\r\n" +
 				"   A 237 and 238-th bytes are always equal to 55H. It is mark's indicator.\r\n";
@@ -220,19 +221,21 @@ namespace PrismPPC
 
 			//write binary stuff by little-endian order
 			k = 3118;
+			if (MF.SetupDlg != null)
+				{
 			// The gain curve is stored inside the text header from byte 3118 as pairs of 4-byte
 			// floats: relative time 0..1, then gain divided by MaxGain. With 2 points, 3118+1+2*8
 			// stays within 3200. The 3200 limit caps the count at 10 pairs.
 			Buf[k] = MF.SetupDlg.ControlUnit.Gain.GainPointsCount;
 			// Stride through the full gain table. For example, with MaxGainPointsCount 11 and 6
-			// points, l=2, which picks entries 0,2,...,10. A point count of 1 divides by zero.
-			l = (MF.SetupDlg.ControlUnit.Gain.MaxGainPointsCount-1) / 
-				(Buf[k] - 1);
+			// points, l=2, which picks entries 0,2,...,10. A single point takes entry 0.
+			l = (Buf[k] > 1) ? (MF.SetupDlg.ControlUnit.Gain.MaxGainPointsCount-1) / 
+				(Buf[k] - 1) : 0;
 			k++;
 			for (i = 0; i < Buf[k-1]; i++)
 				{
 				//writing relative time values
-				f = (float)i / (float)(Buf[k-1]-1);
+				f = (Buf[k-1] > 1) ? (float)i / (float)(Buf[k-1]-1) : 0;
 				b = BitConverter.GetBytes(f);
 				for (j = 0; j < b.Length; ++j)
 					Buf[k + i * (4*2) + j] = b[j];
@@ -245,6 +248,7 @@ namespace PrismPPC
 					);
 				for (j = 0; j < b.Length; ++j)
 					Buf[k + i * (4*2) + j + 4] = b[j];
+				}
 				}
 			
     		// The text part must be written before Buf is reused for the 400-byte binary header.
@@ -312,9 +316,9 @@ namespace PrismPPC
 			{
 			if (WriteTracesQueue != null)
 				{
-				// The queue has no lock. The writer thread dequeues at the same time, so
-				// concurrent access relies on the caller's timing.
-				WriteTracesQueue.Enqueue(t);
+				// The writer thread dequeues at the same time, so both sides lock the queue.
+				lock (WriteTracesQueue)
+					WriteTracesQueue.Enqueue(t);
 				}//---If End---
 			}//---AddTrace() End---
 			
@@ -341,7 +345,8 @@ namespace PrismPPC
 				if (WriteTracesQueue.Count > 0)
 					{
 					// pick up the next trace in the queue
-					t = WriteTracesQueue.Dequeue();
+					lock (WriteTracesQueue)
+						t = WriteTracesQueue.Dequeue();
 
 					if (t != null)
 						{
@@ -376,7 +381,8 @@ namespace PrismPPC
 					while(WriteTracesQueue.Count > 0)
 						{
 						// pick up the next trace in the queue
-						t = WriteTracesQueue.Dequeue();
+						lock (WriteTracesQueue)
+							t = WriteTracesQueue.Dequeue();
 						if (t != null)
 							{
 							// write the new trace-data into output GPR-file
@@ -425,12 +431,12 @@ namespace PrismPPC
 				//trace headers - fill zeros
 				for (i = 0; i < 240; i++)
 					Buf[i] = 0;
-				//#1, 9, 17, 21 - trace sequence numbers
-				z = (short)(t.TraceNumber + 1);
-				Buf[0] = (byte)(z & 0xff);//#1
-				Buf[1] = (byte)((z & 0xff00)>>8);
-				Buf[2] = (byte)((z & 0xff0000)>>16);
-				Buf[3] = (byte)((z & 0xff000000)>>24);
+				//#1, 9, 17, 21 - trace sequence numbers, 4 bytes each
+				k = t.TraceNumber + 1;
+				Buf[0] = (byte)(k & 0xff);//#1
+				Buf[1] = (byte)((k & 0xff00)>>8);
+				Buf[2] = (byte)((k & 0xff0000)>>16);
+				Buf[3] = (byte)((k & 0xff000000)>>24);
 				Buf[4] = Buf[0];
 				Buf[5] = Buf[1];
 				Buf[6] = Buf[2];

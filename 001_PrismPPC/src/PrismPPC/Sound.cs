@@ -13,6 +13,7 @@ namespace PrismPPC
 	{
 		private byte[] m_soundBytes;
 		private string m_fileName;
+		private GCHandle m_pin;
 		/// <summary>
 		/// Both imports bind the same native PlaySound. The byte[] overload passes the WAV image
 		/// instead of a name.
@@ -32,6 +33,15 @@ namespace PrismPPC
         {
             m_soundBytes = new byte[stream.Length];
             stream.Read(m_soundBytes, 0, (int)stream.Length);
+            // Pinned for the Sound's life: asynchronous playback reads the bytes after Play returns.
+            m_pin = GCHandle.Alloc(m_soundBytes, GCHandleType.Pinned);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (m_pin.IsAllocated)
+                m_pin.Free();
+            base.Dispose(disposing);
         }
         //Flags for loading sounds 
 		// 
@@ -67,7 +77,8 @@ namespace PrismPPC
 
 		/// <summary>
 		/// A file name takes precedence over bytes. SND_ASYNC returns at once while SND_MEMORY
-		/// playback still reads m_soundBytes, so keep this Sound referenced until playback ends.
+		/// playback still reads the pinned m_soundBytes, so keep this Sound referenced until
+		/// playback ends.
 		/// </summary>
 		public void Play()
 		{

@@ -119,7 +119,7 @@ namespace PrismPPC
             if (FirstRuning)
             {
                 pictureBox1.Size = new System.Drawing.Size(this.ClientSize.Width, this.ClientSize.Height);
-                if (pictureBox1.Size.Width > this.ClientSize.Width || this.ClientSize.Height < pictureBox1.Size.Height)
+                if (pictureBox1.Image.Width > this.ClientSize.Width || this.ClientSize.Height < pictureBox1.Image.Height)
                 pictureBox1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.StretchImage;
                 else
                     pictureBox1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.CenterImage;

@@ -175,6 +175,7 @@ namespace PrismPPC
 			    			{
 			    			SD.Invoke(SD.myDelegate, new object[] { pulsedelay });
 							//==2==Getting trace from stack
+			    			lock (SD.MF.TracesArray)
 			    			if (SD.MF.TracesArray.TracesQueue.Count > 0)
 			    				Ptr = SD.MF.TracesArray.TracesQueue.Peek();
 			    			else

@@ -146,23 +146,30 @@ namespace PrismPPC
                     do
                     {
                         t--;
+                        f.Dispose();
                         f = new Font("Arial", t, FontStyle.Regular);
                         psize = MF.gxBuffer.MeasureString(pstr, f);
                     }
                     while ((int)psize.Width > width1);
-                    gxBuffer.FillRectangle(new SolidBrush(Color.White), x + MF.YTop + 2, y, width1, height);
-                    gxBuffer.DrawString(pstr, f, new SolidBrush(Color.Black),
-                        new RectangleF(x + MF.YTop + 2,
-                                        (int)(y + MF.YTop / 2 - psize.Height / 2),
-                                         (int)psize.Width, (int)psize.Height)
-                        );
+                    using (SolidBrush white = new SolidBrush(Color.White), black = new SolidBrush(Color.Black))
+                    {
+                        gxBuffer.FillRectangle(white, x + MF.YTop + 2, y, width1, height);
+                        gxBuffer.DrawString(pstr, f, black,
+                            new RectangleF(x + MF.YTop + 2,
+                                            (int)(y + MF.YTop / 2 - psize.Height / 2),
+                                             (int)psize.Width, (int)psize.Height)
+                            );
+                    }
+                    f.Dispose();
+                    p.Dispose();
                 }
 
 
                 // Below 10% the beeps come faster as the charge drops (1500, 750, 250 ms), and the
-                // icon blinks every BlinkingDelay ms.
+                // icon blinks every BlinkingDelay ms; the icon is drawn anew once it rises again.
                 if (BatteryPercent < 10)
                 {
+                    ii_old = -1;
                     if (BatteryPercent < 2)
                     {
                         if(warnings)
@@ -210,8 +217,9 @@ namespace PrismPPC
                     }
                     else
                     {
-                        gxBuffer.FillRectangle(new SolidBrush(Color.White), x + 1, y,
-                                                MF.YTop, MF.YTop);
+                        using (SolidBrush white = new SolidBrush(Color.White))
+                            gxBuffer.FillRectangle(white, x + 1, y,
+                                                    MF.YTop, MF.YTop);
                         dt = System.DateTime.Now - t2;
                         if (dt.TotalMilliseconds > BlinkingDelay)
                         {

@@ -310,13 +310,13 @@ namespace PrismPPC
         /// </summary>
         public unsafe void ShiftArrayToRight(byte * array, int arrayLength, int shiftLength)
         {
-            byte * a1 = array + arrayLength;
-            byte * a2 = array + arrayLength + shiftLength;
+            byte * a1 = array + arrayLength - 1;
+            byte * a2 = array + arrayLength + shiftLength - 1;
 
-            while (a2 > array+ shiftLength)
+            while (a2 >= array+ shiftLength)
                 *a2-- = *a1--;
 
-            a1 = array+shiftLength;
+            a1 = array+shiftLength - 1;
             while (a1 >= array)
                 *a1-- = 255;
         }
@@ -419,10 +419,11 @@ namespace PrismPPC
                 // Traces already marked Drawed are skipped. T may still hold an undrawn trace from
                 // the previous pass.
                 if (T == null || T.Drawed)
-                    if (MF.TracesArray.TracesQueue.Count > 0)
-                        T = MF.TracesArray.TracesQueue.Dequeue();
-                    else
-                        T = null;
+                    lock (MF.TracesArray)
+                        if (MF.TracesArray.TracesQueue.Count > 0)
+                            T = MF.TracesArray.TracesQueue.Dequeue();
+                        else
+                            T = null;
                 
              
                 try
@@ -430,10 +431,11 @@ namespace PrismPPC
                     {
 
                         while (T != null && T.Drawed)
-                            if (MF.TracesArray.TracesQueue.Count > 0)
-                                T = MF.TracesArray.TracesQueue.Dequeue();
-                            else
-                                T = null;
+                            lock (MF.TracesArray)
+                                if (MF.TracesArray.TracesQueue.Count > 0)
+                                    T = MF.TracesArray.TracesQueue.Dequeue();
+                                else
+                                    T = null;
                         
                         CoordR = MF.CoordRect;
                         WarnR = MF.WarningRect;
@@ -469,10 +471,11 @@ namespace PrismPPC
                                         PrepareTrace(T, d, MF.WheelEnabled && MF.WheelTracesPerSec < MF.DrawTracesLimit);
                                     }
 
-                                    if (MF.TracesArray.TracesQueue.Count > 0)
-                                        T = MF.TracesArray.TracesQueue.Dequeue();
-                                    else
-                                        T = null;
+                                    lock (MF.TracesArray)
+                                        if (MF.TracesArray.TracesQueue.Count > 0)
+                                            T = MF.TracesArray.TracesQueue.Dequeue();
+                                        else
+                                            T = null;
                               
                                     i++;
 
@@ -602,10 +605,11 @@ namespace PrismPPC
                 Rectangle Batt = MF.BatteryRect;
 
                 TTrace T;
-                if (MF.TracesArray.TracesQueue.Count > 0)
-                    T = MF.TracesArray.TracesQueue.Dequeue();
-                else
-                    T = null;
+                lock (MF.TracesArray)
+                    if (MF.TracesArray.TracesQueue.Count > 0)
+                        T = MF.TracesArray.TracesQueue.Dequeue();
+                    else
+                        T = null;
 
 
                 if (T != null)
@@ -683,8 +687,9 @@ namespace PrismPPC
                             cr[SD.MyWidth + 3] = new Point(SD.XSpace, y2 + (int)(SD.ChHeight / 2)); ;
 
 
-                            SD.CanvasGraph.FillRectangle(
-                                new SolidBrush(Color.White), SD.XSpace, y2, SD.XSpace + SD.MyWidth, y1);
+                            using (SolidBrush white = new SolidBrush(Color.White))
+                                SD.CanvasGraph.FillRectangle(
+                                    white, SD.XSpace, y2, SD.MyWidth, SD.ChHeight);
 
                             SD.CanvasGraph.DrawRectangle(blackPen, new Rectangle(SD.XSpace, y2, SD.MyWidth, SD.ChHeight));
                             SD.CanvasGraph.DrawPolygon(blackPen, cr);
@@ -721,11 +726,13 @@ namespace PrismPPC
             rr = MF.CanvasGraph.MeasureString(S, GeneratingFont);
             int p1 = MF.XSpace + (int)((float)MF.MyWidth / 2 - rr.Width / 2)-2;
             int p2 = MF.YTop + (int)((float)MF.MyHeight / 2 - rr.Height / 2)-2;
-            MF.CanvasGraph.FillRectangle(new SolidBrush( Color.White), p1,p2,
+            SolidBrush white = new SolidBrush(Color.White), black = new SolidBrush(Color.Black);
+            MF.CanvasGraph.FillRectangle(white, p1,p2,
                 (int)rr.Width+4,(int)rr.Height+4);
             MF.CanvasGraph.DrawRectangle(redPen, p1, p2, (int)rr.Width + 4, (int)rr.Height + 4);
             MF.CanvasGraph.DrawString(S, GeneratingFont,
-                new SolidBrush(Color.Black), new RectangleF(p1+3,p2+2,(int)rr.Width,(int)rr.Height));
+                black, new RectangleF(p1+3,p2+2,(int)rr.Width,(int)rr.Height));
+            white.Dispose(); black.Dispose(); redPen.Dispose(); GeneratingFont.Dispose();
             WaitMessageVisible = true;
         }
 
@@ -734,7 +741,7 @@ namespace PrismPPC
             if (WaitMessageVisible)
             {
                 if (MF.CanvasBmp != null)
-                    MF.CanvasGraph.DrawImage(MF.CanvasBmp, MF.XSpace,0);
+                    MF.CanvasGraph.DrawImage(MF.CanvasBmp, MF.XSpace + MF.ScaleWidth, 0);
                 WaitMessageVisible = false;
                 
             }

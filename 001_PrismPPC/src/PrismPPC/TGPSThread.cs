@@ -122,7 +122,7 @@ namespace PrismPPC
                         // and 30.0 minutes, written "5530.00000000".
                         tmp2 = (lat - (int)(lat)) * 60;
                         tmp3 = ((int)(lat)).ToString("00");
-                        tmp3 += tmp2.ToString("00.00000000");
+                        tmp3 += tmp2.ToString("00.00000000", provider2);
                         gga += tmp3 + ","+ dir;
                         MF.GPSLat = tmp3+dir;
                         // Numeric value uses the same ddmm.mmmm layout as the serial path, e.g.
@@ -147,7 +147,7 @@ namespace PrismPPC
                         tmp2 = (lat - (int)(lat)) * 60;
                         // Longitude uses three degree digits, e.g. 37.25 gives "03715.00000000".
                         tmp3 = ((int)(lat)).ToString("000");
-                        tmp3 += tmp2.ToString("00.00000000");
+                        tmp3 += tmp2.ToString("00.00000000", provider2);
                         gga += tmp3 + "," + dir; 
                         MF.GPSLon = tmp3 + dir;
                         MF.GPSLonNum = (int)(lat) * 100 + tmp2;
@@ -175,7 +175,7 @@ namespace PrismPPC
                     gga += ",";
                     if (position.HorizontalDilutionOfPrecisionValid)
                     {
-                        gga += position.HorizontalDilutionOfPrecision.ToString("0.0");
+                        gga += position.HorizontalDilutionOfPrecision.ToString("0.0", provider2);
                     }
                     else
                         gga += "0.0";
@@ -184,7 +184,7 @@ namespace PrismPPC
                     {
                         tmp1=position.SeaLevelAltitude;
                         MF.GPS_Z = tmp1;
-                        gga += tmp1.ToString("0.0");
+                        gga += tmp1.ToString("0.0", provider2);
                     }
                     else
                     {
@@ -197,7 +197,7 @@ namespace PrismPPC
                        MF.GPS_Zgeoid = position.EllipsoidAltitude-MF.GPS_Z;
                        else
                        MF.GPS_Zgeoid = 0;
-                    gga += MF.GPS_Zgeoid.ToString("0.0");
+                    gga += MF.GPS_Zgeoid.ToString("0.0", provider2);
                     gga += ",M,";
 
                     gga += ",";
@@ -239,9 +239,9 @@ namespace PrismPPC
             }
             else
             {
-                // A new thread is created only when none exists; a thread that has already run
-                // cannot be started again, so Stop must null it.
-                if (GPSThrd == null)
+                // A new thread is created only when none runs; a thread that has already run
+                // cannot be started again, so a finished one is replaced.
+                if (GPSThrd == null || !GPSThrd.IsAlive)
                 {
                     if (SerialComPort == null)
                     {
@@ -271,8 +271,8 @@ namespace PrismPPC
 
                     GPSThrd = new Thread(Execute);
                     GPSThrd.Priority = ThreadPriority.AboveNormal;
+                    GPSThrd.Start();
                 }
-                GPSThrd.Start();
             }
         }
 
@@ -422,7 +422,6 @@ namespace PrismPPC
             if (l < 1000) tmpstr += "0";
             if (l < 100) tmpstr += "0";
             if (l < 10) tmpstr += "0";
-            if (l < 1) tmpstr += "0";
             tmpstr += l.ToString() + "°";
             return tmpstr;
         }

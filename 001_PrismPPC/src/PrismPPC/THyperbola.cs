@@ -213,7 +213,8 @@ namespace PrismPPC
                 HideHyperbola();
                 GetHyperbolaBitmap();
 
-                MF.gxBuffer.DrawLines(new Pen(DrawColor, 2), Data);
+                using (Pen pen = new Pen(DrawColor, 2))
+                    MF.gxBuffer.DrawLines(pen, Data);
 
                 MF.Warning.SetCustomMessage("Permitivity is " + Permitivity.ToString("F"), 
                     DrawColor);
@@ -231,18 +232,24 @@ namespace PrismPPC
         {
             HyperbolaBmpRect.X = ButtonsRect.Left;
             HyperbolaBmpRect.Width = ButtonsRect.Width;
-            HyperbolaBmpRect.Y = ButtonsRect.Top;
+            HyperbolaBmpRect.Y = ButtonsRect.Top + HyperbolaRect.Top;
             HyperbolaBmpRect.Height = ButtonsRect.Height;
 
             int i;
             for (i = 0; i < HyperbolaBrenchLength * 2 + 1; i++)
             {
                 if (HyperbolaBmpRect.Left > Data[i].X)
+                {
+                    HyperbolaBmpRect.Width += HyperbolaBmpRect.X - Data[i].X;
                     HyperbolaBmpRect.X = Data[i].X;
+                }
                 if (HyperbolaBmpRect.Right < Data[i].X)
                     HyperbolaBmpRect.Width = Data[i].X - HyperbolaBmpRect.X;
                 if (HyperbolaBmpRect.Top > Data[i].Y)
+                {
+                    HyperbolaBmpRect.Height += HyperbolaBmpRect.Y - Data[i].Y;
                     HyperbolaBmpRect.Y = Data[i].Y;
+                }
                 if (HyperbolaBmpRect.Bottom < Data[i].Y)
                     HyperbolaBmpRect.Height = Data[i].Y - HyperbolaBmpRect.Y;
             }
@@ -256,12 +263,16 @@ namespace PrismPPC
             if (MF.CanvasBmp != null)
                 gx.DrawImage(MF.CanvasBmp, new Rectangle(0, 0, HyperbolaBmpRect.Width, HyperbolaBmpRect.Height),
                     HyperbolaBmpRect, GraphicsUnit.Pixel);
+            gx.Dispose();
         }
 
         public void HideHyperbola()
         {
             if (HyperbolaBmp != null)
+            {
                 MF.gxBuffer.DrawImage(HyperbolaBmp, HyperbolaBmpRect.X, HyperbolaBmpRect.Y);
+                HyperbolaBmp.Dispose();
+            }
             HyperbolaBmp = null;
         }
     }

@@ -77,7 +77,7 @@ namespace PrismPPC
 
 
     //---------------------------------------------------------------------------------------------
-    public void RestartThread(Thread rt)
+    public void RestartThread(ref Thread rt)
     {
       // Gives the old thread 100 ms to leave its loop on its own before it is aborted.
       RequestStop();
@@ -155,6 +155,8 @@ namespace PrismPPC
             do
             {
                 var rd = stream.Read(CommandReply, cnt, CommandReplyLength - cnt);
+                // Nothing read means the unit closed the connection.
+                if (rd == 0) throw new System.IO.IOException();
                 cnt += rd;
             } while (cnt<CommandReplyLength);
         }
@@ -212,8 +214,8 @@ namespace PrismPPC
           do
           {
           restart = false;
-          // The buffer holds 4 bytes per sample, but only the first 2 bytes of each sample are
-          // decoded below.
+          // The frame holds 4 bytes per sample, but only its first half is decoded below, 2 bytes
+          // a sample.
           const int betta = 4;
           var RxSamples = MF.RxSamples;
           RxBuffer = new byte[RxSamples * betta];
@@ -263,6 +265,7 @@ namespace PrismPPC
             do
             {
                 bytesRead = stream.Read(RxBuffer, cntr, RxBuffer.Length - cntr);
+                if (bytesRead == 0) throw new System.IO.IOException();
                 cntr += bytesRead;
             } while (cntr < RxBuffer.Length);
 
@@ -504,6 +507,12 @@ namespace PrismPPC
       {
         // Anything not matched above is shown with its own message, and everything is stopped.
         ExceptionHandler(99, e.Message);      // We need to stop execution!
+      }
+      finally
+      {
+        // The connection is released on every way out, not only after a normal stop.
+        if (stream != null) stream.Close();
+        if (client != null) client.Close();
       }
 
       return;

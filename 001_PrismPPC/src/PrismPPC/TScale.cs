@@ -47,10 +47,11 @@ namespace PrismPPC
             // Holds the full value range here; ChangeScaling divides it by the pixel length to get
             // units per pixel.
             dpx = max - min;
-            // A non-positive step stays non-positive after dividing by ten, and the loops below
-            // never grow it, so such a step passes through unchanged.
+            // A non-positive step is automatic: 0.1, or 0.01 for a range below 1; the loops below
+            // then grow it.
             if (step <= 0) //автомат
             {
+                step = 0.1;
                 if ((max - min) < 1)
                     step /= 10;
 
@@ -233,11 +234,12 @@ namespace PrismPPC
             Font f;
             SizeF psize = new SizeF();
             Pen p = new Pen(Color.Black, 1);
+            SolidBrush black = new SolidBrush(Color.Black);
             double i;
             int t;
-            // The last label roughly equals BigStep × tick count, so it is used as the widest text
-            // for choosing the font size.
-            int MaxVal = (int)this.BigStep * this.BigStepsQ;
+            // No label is wider than |Min| + BigStep × tick count, so that is used as the widest
+            // text for choosing the font size.
+            int MaxVal = (int)this.BigStep * this.BigStepsQ + (int)Math.Abs(this.Min);
             int p1;
             string pstr = MaxVal.ToString();
 
@@ -248,26 +250,30 @@ namespace PrismPPC
             if (soType == ScaleOrientation.soVertical) //вертикальная
             {
                 t = 7;
+                f = null;
                 do
                 {
                     t--;
+                    if (f != null) f.Dispose();
                     f = new Font("Arial", t, FontStyle.Bold);
                     psize = gxBuffer.MeasureString(pstr, f);
                 }
-                while ((int)psize.Width > Width - 12);
+                while ((int)psize.Width > Width - 12 && t > 1);
+                // The first label is the first big tick DrawScale draws: the next multiple of
+                // BigStep above a positive Min, the one at or above a negative Min.
                 if (this.Min == 0)
                     p1 = 0;
                 else if (this.Min > 0)
-                    p1 = (int)this.Min + (int)this.BigStep;
+                    p1 = (int)Math.Round(this.Min - this.Min % this.BigStep + this.BigStep);
                 else
-                    p1 = (int)this.Min;
+                    p1 = (int)Math.Round(this.Min - this.Min % this.BigStep);
                 for (i = 0; i < BigStepsQ; i++)
                 {
                     //Если это - большое деление
                     pstr = p1.ToString("G");
                     psize = gxBuffer.MeasureString(pstr, f);
                     // Labels sit to the left of the 10-pixel ticks, centred on each tick's row.
-                    gxBuffer.DrawString(pstr, f, new SolidBrush(Color.Black),
+                    gxBuffer.DrawString(pstr, f, black,
                         new RectangleF((int)(Width - psize.Width - 11), BigSteps[(int)i] - ((int)psize.Height >> 1),
                                          (int)psize.Width, (int)psize.Height)
                         );
@@ -277,23 +283,25 @@ namespace PrismPPC
             else //горизонтальная
             {
                 t = 7;
+                f = null;
                 do
                 {
                     t--;
+                    if (f != null) f.Dispose();
                     f = new Font("Arial", t, FontStyle.Bold);
                     psize = gxBuffer.MeasureString(pstr, f);
                 }
-                while ((int)psize.Height > Height - 12);
-                if (this.Min >= 0)
-                    p1 = (int)(this.Min + 0.5);
+                while ((int)psize.Height > Height - 12 && t > 1);
+                if (this.Min > 0)
+                    p1 = (int)Math.Round(this.Min - this.Min % this.BigStep + this.BigStep);
                 else
-                    p1 = (int)this.Min;
+                    p1 = (int)Math.Round(this.Min - this.Min % this.BigStep);
                 for (i = 0; i < BigStepsQ; i++)
                 {
                     //Если это - большое деление
                     pstr = p1.ToString("G");
                     psize = gxBuffer.MeasureString(pstr, f);
-                    gxBuffer.DrawString(pstr, f, new SolidBrush(Color.Black),
+                    gxBuffer.DrawString(pstr, f, black,
                         new RectangleF(BigSteps[(int)i] - ((int)psize.Width >> 1),
                                         11,
                                          (int)psize.Width, (int)psize.Height)
@@ -301,6 +309,9 @@ namespace PrismPPC
                     p1 += (int)this.BigStep;
                 }
             }
+            f.Dispose();
+            black.Dispose();
+            p.Dispose();
         }
     }
 }

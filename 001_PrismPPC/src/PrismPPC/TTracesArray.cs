@@ -9,8 +9,8 @@ namespace PrismPPC
 {
   /// <summary>
   /// Holds the received traces for drawing and recording. A receive thread calls Add while the UI
-  /// thread may call ReInit, ApplyNewSamples or ClearArray, and the InProcess and InAdd flags keep
-  /// these from overlapping.
+  /// thread may call ReInit, ApplyNewSamples or ClearArray; a lock on this object keeps these from
+  /// overlapping, and the drawing threads take it to dequeue.
   /// </summary>
   public class TTracesArray
   {
@@ -67,6 +67,8 @@ namespace PrismPPC
       //---------------------------------------------------------------------------------------------
       public void ReInit(int stack, short del)
       {
+        lock (this)
+        {
           // While InProcess is set, Add drops incoming traces, so the arrays can be replaced
           // without being written at the same time.
           InProcess = true;
@@ -97,6 +99,7 @@ namespace PrismPPC
           InAdd = false;
 
           InProcess = false;
+        }
       }
 
       //---------------------------------------------------------------------------------------------
@@ -111,12 +114,15 @@ namespace PrismPPC
             Thread.Sleep(0);
           }
 
+        lock (this)
+        {
         this.Samples = Samples;           
         for (int c = 0; c < ChannelsCount; c++)
           for (int i = 0; i < MaxSamples; i++) Background[c, i] = 0;
         for (int c = 0; c < ChannelsCount; c++) ChannelsTraces[c] = 0;
         for (int c = 0; c < ChannelsCount; c++) OldDelay[c] = 0;
         TracesQ = 0;
+        }
 
         InProcess = false;
       }
@@ -127,15 +133,19 @@ namespace PrismPPC
         // Resets the event first, so that nothing waiting on it wakes up for traces that have just
         // been cleared.
         MF.autoEvent.Reset();
+        lock (this)
+        {
         TracesQueue.Clear();
         TracesQ = 0;
         MarkCounter = 0;
+        }
       }
 
       //---------------------------------------------------------------------------------------------
       public void Add(TTrace Ptr)
       {
         // Traces that arrive during a reinit are dropped, not queued.
+        lock (this)
         if (!InProcess)
         {
           InAdd = true;

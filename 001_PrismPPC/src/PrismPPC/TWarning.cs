@@ -102,7 +102,7 @@ namespace PrismPPC
         public void DrawWarning(int x, int y, int width, int height)
         {
 
-            Font f;
+            Font f = null;
             SizeF psize = new SizeF();
             Pen p = new Pen(Color.Black, 1);
 
@@ -128,22 +128,28 @@ namespace PrismPPC
                 do
                 {
                     t--;
+                    if (f != null) f.Dispose();
                     f = new Font("Arial", t, FontStyle.Bold);
                     psize = MF.gxBuffer.MeasureString(WarningsStr[WarningI], f);
                 }
-                while ((int)psize.Width > width - 2);
-                while ((int)psize.Height > height - 2)
+                while ((int)psize.Width > width - 2 && t > 1);
+                while ((int)psize.Height > height - 2 && t > 1)
                 {
                     t--;
+                    f.Dispose();
                     f = new Font("Arial", t, FontStyle.Bold);
                     psize = MF.gxBuffer.MeasureString(WarningsStr[WarningI], f);
                 }
-                MF.gxBuffer.FillRectangle(new SolidBrush(WarningsColors[WarningI]), x, y, width, height);
-                MF.gxBuffer.DrawString(WarningsStr[WarningI], f, new SolidBrush(Color.Black),
-                    new RectangleF((((int)(width - psize.Width) >> 1)) + x + 1,
-                                    (((int)(height - psize.Height) >> 1)) + y + 1,
-                                    (int)psize.Width, (int)psize.Height)
-                );
+                using (SolidBrush back = new SolidBrush(WarningsColors[WarningI]), black = new SolidBrush(Color.Black))
+                {
+                    MF.gxBuffer.FillRectangle(back, x, y, width, height);
+                    MF.gxBuffer.DrawString(WarningsStr[WarningI], f, black,
+                        new RectangleF((((int)(width - psize.Width) >> 1)) + x + 1,
+                                        (((int)(height - psize.Height) >> 1)) + y + 1,
+                                        (int)psize.Width, (int)psize.Height)
+                    );
+                }
+                f.Dispose();
                 WarningDrawed = true;
                 // Once BlinkingDelay has passed, the custom message waits for HideDelay before
                 // hiding, and other messages step to the next slot and restart the timer.
@@ -172,6 +178,7 @@ namespace PrismPPC
                     WarningDrawed = false;
                 }
             }
+            p.Dispose();
         }
     }
 }

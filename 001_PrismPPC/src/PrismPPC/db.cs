@@ -783,6 +783,8 @@ namespace PrismPPC
         {
             int ChQ;
             string FN;
+            // Set first: the usSamples setter below derives the sample count from the type.
+            UnitType = ut;
             switch (ut)
             {
                 case TGPRUnitType.SINGLE1:
@@ -964,7 +966,7 @@ namespace PrismPPC
 
         public bool LoadSettings()
         {
-            TGPRUnitType SavedTypeUnit = TGPRUnitType.OtherCHM;
+            TGPRUnitType SavedTypeUnit = UnitType;
             bool Result;
             try
             {
@@ -1055,9 +1057,9 @@ namespace PrismPPC
             catch (Exception)
             {
                 // On any read or parse failure, the settings revert to the defaults for the type
-                // read so far. That type is OtherCHM if the file failed before UnitType was read.
-                // Fields loaded before the failure are overwritten.
-                ReInit("", SavedTypeUnit, TRegime.OFF);
+                // read so far, and the file name stays. The type is the unit's own if the file
+                // failed before UnitType was read. Fields loaded before the failure are overwritten.
+                ReInit(FileName, SavedTypeUnit, TRegime.OFF);
                 Result = false;
             }
             // NeedSynchro is worked out again from bits 4 and 8 of the unit type. This replaces

@@ -317,11 +317,13 @@ namespace EasyView
 			numBytes		= MyWidth*MyHeight*3;	// MyWidth тоже должна быть кратна 4
 			rgbValues		= new byte[numBytes];
 
+			if(gxScale != null) gxScale.Dispose();
 			if(ScaleBmp != null) ScaleBmp.Dispose();
 			ScaleBmp		= new Bitmap(ScaleWidth, MyHeight);
 			ScaleBytes		= ScaleWidth * MyHeight * 3;
 			gxScale			= Graphics.FromImage(ScaleBmp);
 
+			if(gxBottomScale != null) gxBottomScale.Dispose();
 			if(BottomScaleBmp != null) BottomScaleBmp.Dispose();
 			BottomScaleBmp = new Bitmap(MyWidth, ScaleHeight);
 			BottomScaleBytes = MyWidth * ScaleHeight * 3;
@@ -342,6 +344,8 @@ namespace EasyView
 			ZoomWinFrameRect = new System.Drawing.Rectangle(OutRect.Right - zwWidth, BottomScaleRect.Bottom - zwHeight, zwWidth, zwHeight);
 			ZoomWinRect		= new System.Drawing.Rectangle(OutRect.Right - zwWidth + 1, BottomScaleRect.Bottom - zwHeight + 1, zwWidth - 1, zwHeight - 1);
 			gxZoomWinRect	= new System.Drawing.Rectangle(0, 0, ZoomWinRect.Width, ZoomWinRect.Height);
+			if(gxZoomWin != null) gxZoomWin.Dispose();
+			if(ZoomWinBmp != null) ZoomWinBmp.Dispose();
 			ZoomWinBmp		= new Bitmap(ZoomWinRect.Width, ZoomWinRect.Height);
 			gxZoomWin		= Graphics.FromImage(ZoomWinBmp);
 		}
@@ -458,6 +462,7 @@ namespace EasyView
 					// bytes, which is already 4-byte aligned. That lets the tightly packed
 					// PixelArray be copied in one block to Scan0 without per-row stride padding.
 					dw += 4;		// Курочим выравнивание памяти битмэпа!
+					if(ProfBmp != null) ProfBmp.Dispose();
 					ProfBmp			= new Bitmap(dw, Profile.Samples, PixelFormat.Format24bppRgb);
 
 					// Буффер пиксельных данных профиля
@@ -541,8 +546,9 @@ namespace EasyView
 					// Минус потерянную память!
 					System.GC.Collect();
 				}
-				else Profile = null;
+				else { Profile.CloseFile(); Profile = null; }
 			}
+			progressBar1.Visible = false;
 		}
 
 		private void EWForm_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
@@ -685,6 +691,7 @@ namespace EasyView
 		{
 			IForm = new InfoForm(this);
 			IForm.ShowDialog();
+			IForm.Dispose();
 		}
 		public void		Palette_Click()
 		{
@@ -693,7 +700,7 @@ namespace EasyView
 			{
 				// The profile is reread from disk so the new palette is applied. Nothing is
 				// reloaded when no file has been opened yet.
-				OpenProfile(LastOpened, false);
+				if(LastOpened.Length > 0) OpenProfile(LastOpened, false);
 			}
 		}
 		public void		FitToScreen_Click()
@@ -888,7 +895,7 @@ namespace EasyView
 					ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * (float)dy / (float)ProfRectInit.Height);
 					ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * (float)ProfRect.Width / (float)ProfRectInit.Width);
 					ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * (float)ProfRect.Height / (float)ProfRectInit.Height);
-					CanvasGraph.DrawRectangle(new Pen(Color.Red, 1), ZoomWinVisibleRect);
+					using(Pen red = new Pen(Color.Red, 1)) CanvasGraph.DrawRectangle(red, ZoomWinVisibleRect);
 				}
 			}
 		}

@@ -45,7 +45,7 @@ namespace EasyView
 			  Distance = 0;
 			  OldVal = 0;
 			  try
-			  {InFS = new FileStream(FileName, FileMode.Open);
+			  {InFS = new FileStream(FileName, FileMode.Open, FileAccess.Read);
 			  }
 			  catch(Exception)
 			  {InFS = null;
@@ -99,7 +99,7 @@ namespace EasyView
 				 if((btr > 9) && (btr < 3000))
 				 {nokh = txt.IndexOf("\r\n", btr);
 				  if(nokh > 0)
-					 Permitivity = Convert.ToDouble(txt.Substring(btr, nokh-btr));
+					 Permitivity = Convert.ToDouble(txt.Substring(btr, nokh-btr), CultureInfo.InvariantCulture);
 				 }
 				}
 			   }
@@ -124,7 +124,7 @@ namespace EasyView
 
 				Gain.GainPointsCount = (byte)btr;
 				if((btr < 11) && (btr > 0))
-				{ nokh = (Gain.MaxGainPointsCount-1) / (btr-1);
+				{ nokh = (btr > 1) ? (Gain.MaxGainPointsCount-1) / (btr-1) : 0;
 
 				  for(i = 0; i < btr; i++)
 				  { f = BitConverter.ToSingle(Buf, 3119+i*8);

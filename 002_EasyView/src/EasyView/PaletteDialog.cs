@@ -158,6 +158,7 @@ namespace EasyView
 				p = new Pen(Color.Gray);
 
 			gx.DrawRectangle(p, new Rectangle(0, 0, Height - 1, Width - 1));
+			p.Dispose();
 
 			bmp.Dispose();
 
@@ -402,15 +403,19 @@ namespace EasyView
 				
 				PalleteTBar.Enabled = false;
 				SelectedColorIndex = 0;
-				CurrentPalette = MF.InitialPalette;
+				// Edits go to a copy, so Cancel leaves the form's palette as it was.
+				CurrentPalette = new TPalette();
+				for (byte j = 0; j < TPaletteColors.Max; j++)
+					if (MF.InitialPalette.CheckState(j))
+						CurrentPalette.Assign(new TPaletteColor(MF.InitialPalette.PaletteColors.GetForce(j).PaletteColor, MF.InitialPalette.PaletteColors.GetForce(j).Position), j);
 				ApplyPalette(CurrentPalette);
 			}
 		}
 
 		private void PaletteDialog_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			// This runs on every close, whichever menu item set the result.
-			if (CurrentPalette != null)
+			// This runs on every close; only Select keeps the edited palette.
+			if (CurrentPalette != null && this.DialogResult == DialogResult.OK)
 				MF.InitialPalette = CurrentPalette;
 			FirstRunned = false;
 		}

@@ -6,7 +6,7 @@ namespace EasyView {
 		/// <summary>
 		/// The main entry point for the application.
 		/// </summary>
-		[MTAThread]
+		[STAThread]
 		static void Main(string[] args) {
 			string my_args;
 			// The first argument, if any, is a file to open; otherwise an empty string is passed.

@@ -183,6 +183,25 @@ namespace Tests
 				Assert.True(Field<MenuItem>(mf, "SetupMenu").Enabled);
 				Assert.True(Field<MenuItem>(mf, "ExitMenu").Enabled);
 			});
+			// A unit that goes away later gives the same message and menus.
+			ControlUnitStub unit = new ControlUnitStub();
+			int port = FreePort();
+			unit.Start(port);
+			message = null;
+			Start(port, delegate (MainForm mf)
+			{
+				Assert.True(Connected(mf), "connected");
+				Gui.WhenOpen<Form>(delegate (Form f)
+				{
+					if (!f.GetType().Name.Contains("MessageBox")) return false;
+					message = f.Text;
+					f.Close();
+					return true;
+				});
+				unit.Stop();
+				Assert.True(Wait(delegate { return message != null && !Field<MenuItem>(mf, "StartMenu").Enabled; }, 20), "lost unit");
+				Assert.True(Field<MenuItem>(mf, "SetupMenu").Enabled);
+			});
 		}
 
 		[Fact]
@@ -220,6 +239,14 @@ namespace Tests
 			Assert.Equal(321, back.SelectedChannel.PulseDelay);
 			Assert.Equal(8, back.usStacking);
 			Assert.True(back.NeedSynchro);
+			// A UTSI1 keeps all its samples; with no file yet, the unit keeps its own file and type.
+			string own = Path.GetTempFileName() + ".xml";
+			TGPRUnit utsi = new TGPRUnit(null, own, TGPRUnitType.UTSI1, TRegime.Signal);
+			Assert.Equal(512, utsi.MySamples);
+			Assert.False(utsi.LoadSettings());
+			Assert.Equal(TGPRUnitType.UTSI1, utsi.UnitType);
+			utsi.SaveSettings();
+			Assert.True(File.Exists(own));
 		}
 
 		[Fact]

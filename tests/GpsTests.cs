@@ -43,13 +43,19 @@ namespace Tests
 					mf.SetupDlg.PortEdit.Text = link;
 					mf.SetupDlg.GPSLogCBox.Checked = true;
 					Assert.True(AcquisitionTests.Connected(mf), "connected");
+					// The built-in receiver's sentences keep their dots on a device with a decimal comma.
+					System.Globalization.CultureInfo was = System.Threading.Thread.CurrentThread.CurrentCulture;
+					if (builtIn) System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
 					SurveyTests.Click(mf, "StartMenu");
+					// A second Start leaves the running receiver as it is.
+					mf.GPSThrdObj.Start();
 					Assert.True(Gui.Wait(delegate { return mf.GPSLatNum != 0; }, 10), "position");
 					Assert.Contains("15112", mf.GPSShortString.Replace(".", ""));
 					int n = mf.TracesArray.TracesQ;
 					Assert.True(Gui.Wait(delegate { return mf.TracesArray.TracesQ > n + 10; }, 10), "traces");
 					SurveyTests.Click(mf, "StopMenu");
 					Assert.True(Gui.Wait(delegate { return mf.OutFS == null; }, 20), "file finished");
+					System.Threading.Thread.CurrentThread.CurrentCulture = was;
 					// Settings are saved on close; the next tests start without GPS.
 					mf.SetupDlg.GPSCBox.Checked = false;
 				});
@@ -104,6 +110,7 @@ namespace Tests
 		{
 			TGPSThread g = new TGPSThread("", 4800, Main());
 			Assert.Equal("55.30500°", g.GPSLatLonToShortStr("5530.5000"));
+			Assert.Equal("55.00000°", g.GPSLatLonToShortStr("5500.0000"));
 			Assert.Equal("55°30'30.00''", g.GPSLatLonToStr("5530.5000"));
 		}
 	}

@@ -29,6 +29,8 @@ namespace Tests
 			int port = AcquisitionTests.FreePort();
 			unit.Start(port);
 			Registry.SetValue(MainForm.keyName, "IPAddress", "127.0.0.1");
+			// The zero point a survey in an earlier test found would put the apex above it.
+			Registry.SetValue(MainForm.keyName, "ZeroPoint", "-0.35");
 			Gui.Run(delegate { TapMainForm f = new TapMainForm(); f.IPPort = (short)port; return f; }, delegate (TapMainForm mf)
 			{
 				Assert.True(AcquisitionTests.Connected(mf), "connected");
@@ -102,6 +104,52 @@ namespace Tests
 			Assert.InRange(s.BigSteps[6], 507, 509);
 			s = new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 100), 0, 100, 0.1);
 			Assert.Equal(6.0, s.Step, 9);
+			// A step of 0 is automatic.
+			Assert.True(System.Threading.Tasks.Task.Run(delegate { return new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 100), 0, 5, 0).Step; }).Wait(5000));
+
+			// Numbers sit on their ticks: from 15 (big step 30) they are those from 0, 30 pixels on.
+			foreach (ScaleOrientation o in new ScaleOrientation[] { ScaleOrientation.soVertical, ScaleOrientation.soHorizontal })
+			{
+				Func<double, System.Drawing.Bitmap> draw = delegate (double min)
+				{
+					Rectangle rc = o == ScaleOrientation.soVertical ? new Rectangle(0, 0, 28, 200) : new Rectangle(0, 0, 200, 28);
+					TScale t = new TScale(null, o, rc, min, min + 100, 1);
+					fixed (byte* p = new byte[28 * 201 * 3])
+						t.DrawScale(p, o == ScaleOrientation.soVertical ? 28 : 0, o == ScaleOrientation.soVertical ? 84 : 600);
+					System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(rc.Width, rc.Height);
+					using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
+					{
+						g.Clear(System.Drawing.Color.White);
+						t.DrawTextLabels(g, false);
+					}
+					return bmp;
+				};
+				System.Drawing.Bitmap a = draw(0), b = draw(15);
+				for (int u = 0; u < 140; u++)
+					for (int v = 0; v < 28; v++)
+						if (o == ScaleOrientation.soVertical)
+							Assert.Equal(a.GetPixel(v, u + 30), b.GetPixel(v, u));
+						else
+							Assert.Equal(a.GetPixel(u + 30, v), b.GetPixel(u, v));
+			}
+		}
+
+		// The saved box takes in the whole curve and the buttons, drawn Top pixels lower.
+		[Fact]
+		public void HyperbolaSavesTheAreaUnderCurveAndButtons()
+		{
+			MainForm mf = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+			THyperbola h = new THyperbola(mf, new Rectangle(30, 40, 200, 200));
+			BindingFlags any = BindingFlags.NonPublic | BindingFlags.Instance;
+			typeof(THyperbola).GetField("ButtonsRect", any).SetValue(h, new Rectangle(100, 10, 64, 32));
+			typeof(THyperbola).GetField("HyperbolaBrenchLength", any).SetValue(h, 1);
+			System.Drawing.Point[] data = { new System.Drawing.Point(50, 60), new System.Drawing.Point(60, 45), new System.Drawing.Point(70, 60) };
+			typeof(THyperbola).GetField("Data", any).SetValue(h, data);
+			typeof(THyperbola).GetMethod("GetHyperbolaBitmap", any).Invoke(h, null);
+			Rectangle saved = (Rectangle)typeof(THyperbola).GetField("HyperbolaBmpRect", any).GetValue(h);
+			Assert.True(saved.Contains(new Rectangle(100, 50, 64, 32)), saved.ToString());
+			foreach (System.Drawing.Point pt in data)
+				Assert.True(saved.Contains(pt), pt.ToString());
 		}
 	}
 }

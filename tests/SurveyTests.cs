@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using acq::PrismPPC;
 using Xunit;
 using TSEG_Y_Reader = viewer::EasyView.TSEG_Y_Reader;
+using TTrace = acq::TTrace;
 
 namespace Tests
 {
@@ -60,7 +61,12 @@ namespace Tests
 				mf.AskFileSave = false;
 				mf.WheelEnabled = false;
 				mf.ChangePermitivity(9);
+				// A device with a decimal comma keeps its culture.
+				System.Globalization.CultureInfo was = System.Threading.Thread.CurrentThread.CurrentCulture;
+				System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
 				Survey(mf, unit, 2);
+				Assert.Equal(",", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+				System.Threading.Thread.CurrentThread.CurrentCulture = was;
 				Survey(mf, unit, 0);
 				Assert.True(File.Exists(dir + "DAT_0002.SGY"));
 
@@ -76,6 +82,21 @@ namespace Tests
 				r.CloseFile();
 				Assert.Equal(2, marked);
 				Assert.True(r.Traces > 30);
+
+				// The wait panel keeps Start and SETUP off while it shows.
+				mf.ApplyShowWaitPanel("Please, wait while saving...", 10, 0);
+				Assert.Equal(ProcessStatus.Saving, mf.Process);
+				mf.ApplyHideWaitPanel();
+				// A file whose header never came: a trace past 32767 keeps its number, and the
+				// finalizer leaves the writer that never started alone.
+				SEG_Y seg = new SEG_Y(dir, mf);
+				TTrace tr = new TTrace(mf.MySamples, mf.TracesArray.DataSize);
+				tr.TraceNumber = 40000;
+				seg.WriteTrace(tr);
+				mf.OutFS.Close();
+				mf.OutFS = null;
+				typeof(SEG_Y).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(seg, null);
+				Assert.Equal(40001, BitConverter.ToInt32(File.ReadAllBytes(dir + "DAT_0003.SGY"), 0));
 			});
 			unit.Stop();
 		}
@@ -112,6 +133,14 @@ namespace Tests
 				Assert.Equal(0.1 * n, r.Distance, 3);
 			});
 			unit.Stop();
+			// Backward traces scroll each row right by a pixel, within the row.
+			byte[] row = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 0xAA };
+			unsafe
+			{
+				fixed (byte* p = row)
+					new TDrawThread().ShiftArrayToRight(p, 6, 3);
+			}
+			Assert.Equal(new byte[] { 255, 255, 255, 1, 2, 3, 4, 5, 6, 0xAA }, row);
 		}
 
 		// With only IPAddress set the wheel is on and positions the traces; turning the wheel while
@@ -201,6 +230,18 @@ namespace Tests
 			b.DrawBattery(0, 0, 100, 36, true, mf.gxBuffer);
 			Assert.Equal(BatteryStatusType.Discharging, b.BatteryStatus);
 			Assert.False(mf.Warning.IsAnyWarnings());
+			// 15 %, then below 10 % until the blinking icon is blank, then 15 % again: the icon is
+			// back.
+			System.Drawing.Bitmap canvas = new System.Drawing.Bitmap(200, 40);
+			System.Drawing.Graphics gx = System.Drawing.Graphics.FromImage(canvas);
+			System.Drawing.Graphics.FromImage(mf.BatteryPBox.Image).Clear(System.Drawing.Color.Black);
+			b.BatteryValue = 10.8;
+			b.DrawBattery(0, 0, 100, 36, false, gx);
+			b.BatteryValue = 10.6;
+			Assert.True(Gui.Wait(delegate { b.DrawBattery(0, 0, 100, 36, false, gx); return canvas.GetPixel(10, 10).ToArgb() == System.Drawing.Color.White.ToArgb(); }, 5), "blank");
+			b.BatteryValue = 10.8;
+			b.DrawBattery(0, 0, 100, 36, false, gx);
+			Assert.Equal(System.Drawing.Color.Black.ToArgb(), canvas.GetPixel(10, 10).ToArgb());
 		}
 
 		[Fact]
@@ -209,6 +250,7 @@ namespace Tests
 			string dir = NewFolder();
 			File.WriteAllText(dir + "DAT_0007.SGY", "");
 			File.WriteAllText(dir + "DAT_0012.txt", "");
+			File.WriteAllText(dir + "DAT_.SGY", "");
 			MainForm mf = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
 			Assert.Equal(dir.TrimEnd('/') + "/DAT_0008.SGY", mf.GetNextFileName(dir, "DAT", ".SGY").Replace("\\", "/").Replace("//", "/"));
 		}

@@ -53,6 +53,22 @@ namespace Tests
 			Assert.Equal(Color.FromArgb(0, 255, 255), ew.ProfBmp.GetPixel(10, 5));
 			Assert.Equal(ew.InitialPalette.PaletteData[127].PaletteColor.ToArgb(), ew.ProfBmp.GetPixel(11, 5).ToArgb());
 			ew.Dispose();
+			// A device with a decimal comma reads the header's "9.00" all the same; a gain curve of
+			// one point reads too.
+			byte[] one = File.ReadAllBytes(file);
+			one[3118] = 1;
+			File.WriteAllBytes(file, one);
+			System.Globalization.CultureInfo was = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				using (EWForm de = new EWForm(file))
+				{
+					Assert.Equal(9.0, de.Profile.Permitivity);
+					Assert.Equal(1, de.Profile.Gain.GainPointsCount);
+				}
+			}
+			finally { System.Threading.Thread.CurrentThread.CurrentCulture = was; }
 		}
 
 		static bool Dark(Bitmap b, Rectangle r)
@@ -82,6 +98,8 @@ namespace Tests
 				// A file that is no profile leaves nothing to draw.
 				ew.OpenProfile(text, true);
 				Assert.Null(ew.Profile);
+				Assert.False(((Control)Field(ew, "progressBar1")).Visible);
+				using (new FileStream(text, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 				ew.Refresh();
 			});
 		}
@@ -197,6 +215,16 @@ namespace Tests
 			ew.Palette_Click();
 			// Sample value 0 maps to entry 127, next to the red stop at 128.
 			Assert.Equal(Color.FromArgb(255, 1, 1), ew.ProfBmp.GetPixel(3, 5));
+			// Edits left with Cancel change nothing.
+			Gui.WhenOpen<PaletteDialog>(delegate (PaletteDialog pd)
+			{
+				if (Field(pd, "ColorCBoxes") == null) return false;
+				((TPalette)Field(pd, "CurrentPalette")).Assign(new TPaletteColor(Color.Blue, 128), 5);
+				pd.DialogResult = DialogResult.Cancel;
+				return true;
+			});
+			ew.Palette_Click();
+			Assert.Equal(Color.Red.ToArgb(), ew.InitialPalette.PaletteData[128].PaletteColor.ToArgb());
 			((MenuItem)Field(ew, "menuItem9")).PerformClick();
 			EWForm again = new EWForm("");
 			Assert.Equal(Color.Red.ToArgb(), again.InitialPalette.PaletteData[128].PaletteColor.ToArgb());
@@ -285,6 +313,8 @@ namespace Tests
 			Assert.Equal(1.0, g.GainFunction[0], 6);
 			Assert.Equal(5.5, g.GainFunction[50], 6);
 			Assert.Equal(1 + 9 * 0.99, g.GainFunction[99], 6);
+			// A time range past the samples is cut to them.
+			new TGainFunction(100, 200).GainPointsCount = 2;
 		}
 
 		[Fact]
@@ -310,6 +340,9 @@ namespace Tests
 			Assert.Equal(300, s.BigStep);
 			TScale v = new TScale(ScaleOrientation.soVertical, new Rectangle(0, 0, 36, 100), 0, 5, 0.1, "Depth, m");
 			Assert.True(v.SmallStep / (5.0 / 100) >= 3);
+			// Labels too wide for a narrow scale stop at the smallest font.
+			using (Graphics g = Graphics.FromImage(new Bitmap(6, 100)))
+				new TScale(ScaleOrientation.soVertical, new Rectangle(0, 0, 6, 100), 0, 5, 0.1, "Depth, m").DrawTextLabels(g, false);
 		}
 	}
 }

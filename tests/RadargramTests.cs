@@ -104,6 +104,9 @@ namespace Tests
 			Assert.InRange(s.BigSteps[6], 507, 509);
 			s = new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 100), 0, 100, 0.1);
 			Assert.Equal(6.0, s.Step, 9);
+			// Labels too wide for a narrow scale stop at the smallest font.
+			using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(new System.Drawing.Bitmap(10, 100)))
+				new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 10, 100), 0, 5, 0.1).DrawTextLabels(g, false);
 			// A step of 0 is automatic.
 			Assert.True(System.Threading.Tasks.Task.Run(delegate { return new TScale(null, ScaleOrientation.soVertical, new Rectangle(0, 0, 20, 100), 0, 5, 0).Step; }).Wait(5000));
 

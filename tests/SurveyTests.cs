@@ -242,6 +242,9 @@ namespace Tests
 			b.BatteryValue = 10.8;
 			b.DrawBattery(0, 0, 100, 36, false, gx);
 			Assert.Equal(System.Drawing.Color.Black.ToArgb(), canvas.GetPixel(10, 10).ToArgb());
+			// A message too long for its box is drawn at the smallest font.
+			mf.Warning.SetCustomMessage("Permitivity is 100.00");
+			mf.Warning.DrawWarning(0, 0, 10, 4);
 		}
 
 		[Fact]

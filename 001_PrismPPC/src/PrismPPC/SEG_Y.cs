@@ -161,20 +161,8 @@ namespace PrismPPC
 			byte[] b;
 			//write last textual info
 			double x = MF.Permitivity;
-			// A copy of the culture's number format, so the dot is set without touching the culture.
-			NumberFormatInfo nf = (NumberFormatInfo)CultureInfo.CurrentCulture.NumberFormat.Clone();
-			// Check if the number seperator is really a dot.
-			if (nf.NumberDecimalSeparator != ".")
-				{
-				//try to set the dot on
-				try 
-					{
-					// The permittivity below is printed with "F" in this format, with a dot.
-					nf.NumberDecimalSeparator = ".";
-					}
-				catch (Exception ex) {}	// the copy is writable, so the dot is always set.
-				}//---Main If End---
-			s1 = s1 + x.ToString("F", nf)+"\r\n" +
+			// Printed with a dot whatever the device's culture, which stays untouched.
+			s1 = s1 + x.ToString("F", CultureInfo.InvariantCulture)+"\r\n" +
 				"4. Any trace may have so-called mark (positive number). This mark\r\n" +
 				"   placed as unsigned integer (2 bytes) in 239 and 240-th bytes of Trace Header.\r\n" +
 				"   A 237 and 238-th bytes are always equal to 55H. It is mark's indicator.\r\n";

@@ -479,8 +479,6 @@ namespace PrismPPC
             Thread.Sleep(5);
           }
           } while (restart);
-          stream.Close();
-          client.Close();
         }
       }
       catch (ArgumentNullException)

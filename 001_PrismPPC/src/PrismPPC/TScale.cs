@@ -231,7 +231,7 @@ namespace PrismPPC
         /// </summary>
         public void DrawTextLabels(Graphics gxBuffer, bool Frame)
         {
-            Font f;
+            Font f = null;
             SizeF psize = new SizeF();
             Pen p = new Pen(Color.Black, 1);
             SolidBrush black = new SolidBrush(Color.Black);
@@ -250,7 +250,6 @@ namespace PrismPPC
             if (soType == ScaleOrientation.soVertical) //вертикальная
             {
                 t = 7;
-                f = null;
                 do
                 {
                     t--;
@@ -283,7 +282,6 @@ namespace PrismPPC
             else //горизонтальная
             {
                 t = 7;
-                f = null;
                 do
                 {
                     t--;

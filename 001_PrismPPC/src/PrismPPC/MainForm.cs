@@ -339,7 +339,7 @@ namespace PrismPPC
             this.Menu = this.mainMenu1;
             this.Name = "MainForm";
             this.Text = SoftwareCaption;
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.MainForm_Load);
             this.MouseUp += new System.Windows.Forms.MouseEventHandler(this.MainForm_MouseUp);
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.MainForm_Paint);
             this.DoubleClick += new System.EventHandler(this.MainForm_DoubleClick);
@@ -1150,7 +1150,7 @@ namespace PrismPPC
 			}
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 		}
 

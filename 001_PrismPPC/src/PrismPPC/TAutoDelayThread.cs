@@ -135,10 +135,10 @@ namespace PrismPPC
 		public void Execute()
 			{
 			int res, ds_length, i, j, k, l, m, n;
-			int poland = 0;
-			bool r1, UpStart;
-			r1 = false;
-			while (poland < IterCount && !r1 && !_terminated)
+			int iteration = 0;
+			bool found, UpStart;
+			found = false;
+			while (iteration < IterCount && !found && !_terminated)
 				{
 				// Starting pulse delay for our tuning cycle.
 				pulsedelay = 60; //minimum
@@ -158,7 +158,7 @@ namespace PrismPPC
 			    // Awaiting for first result.
 			    if (SD.MF.autoEvent.WaitOne())
 			    	{
-					while (pulsedelay < 1024 && !r1 && !_terminated)
+					while (pulsedelay < 1024 && !found && !_terminated)
 						{
 						//write standart setuping
 						ControlUnit.SelectedChannel.PulseDelay = pulsedelay;
@@ -203,7 +203,7 @@ namespace PrismPPC
 						    		}//---For End---
 						    	//--
 						    	if ((i <= 11) && (i >= 9))
-							    	r1 = true;
+							    	found = true;
 								else
 						    		{
 									// After more than two large back-steps, the delay is pushed to
@@ -270,21 +270,21 @@ namespace PrismPPC
 							}//---If - done waiting' End---
 			    		else	//not waitig owr result
 							{
-							// With no result, the delay is set to 1024 and poland to IterCount, so
+							// With no result, the delay is set to 1024 and iteration to IterCount, so
 							// both loops end.
 							pulsedelay = 1024;
-							poland = IterCount;
+							iteration = IterCount;
 			    			}//---Else End---
 			    		}//---If - For Cycle' End---
 				    }//---If - Main Cycle' End---
 				else
-					poland = IterCount;
-				poland++;
+					iteration = IterCount;
+				iteration++;
 				}//---While - Main Cycle' End---
 			//---
 			CUE.SetBackSettings(ControlUnit);
 			//sending results
-			SD.Invoke(SD.CloseDelegate, new object[] { r1, pulsedelay });
+			SD.Invoke(SD.CloseDelegate, new object[] { found, pulsedelay });
 			//Reset device to default
 			Tune(SD.ControlUnit, false);
 			}//---Execute() End---

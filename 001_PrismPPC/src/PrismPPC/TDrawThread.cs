@@ -722,17 +722,17 @@ namespace PrismPPC
         {
             Font GeneratingFont = new Font("Arial", 10, FontStyle.Regular);
             SizeF rr = new SizeF();
-            Pen redPen = new Pen(Color.Black, 1);
+            Pen blackPen = new Pen(Color.Black, 1);
             rr = MF.CanvasGraph.MeasureString(S, GeneratingFont);
             int p1 = MF.XSpace + (int)((float)MF.MyWidth / 2 - rr.Width / 2)-2;
             int p2 = MF.YTop + (int)((float)MF.MyHeight / 2 - rr.Height / 2)-2;
             SolidBrush white = new SolidBrush(Color.White), black = new SolidBrush(Color.Black);
             MF.CanvasGraph.FillRectangle(white, p1,p2,
                 (int)rr.Width+4,(int)rr.Height+4);
-            MF.CanvasGraph.DrawRectangle(redPen, p1, p2, (int)rr.Width + 4, (int)rr.Height + 4);
+            MF.CanvasGraph.DrawRectangle(blackPen, p1, p2, (int)rr.Width + 4, (int)rr.Height + 4);
             MF.CanvasGraph.DrawString(S, GeneratingFont,
                 black, new RectangleF(p1+3,p2+2,(int)rr.Width,(int)rr.Height));
-            white.Dispose(); black.Dispose(); redPen.Dispose(); GeneratingFont.Dispose();
+            white.Dispose(); black.Dispose(); blackPen.Dispose(); GeneratingFont.Dispose();
             WaitMessageVisible = true;
         }
 

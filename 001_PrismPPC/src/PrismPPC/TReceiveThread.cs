@@ -118,7 +118,7 @@ namespace PrismPPC
 
           var read = 0;
           byte[] buf = new byte[4];
-          bool indi = false;
+          bool readFailed = false;
         try
         {
           // Slides a 4-byte window over the stream, looking for the 0,127,0,127 sync pattern. It
@@ -138,9 +138,9 @@ namespace PrismPPC
         {
             // Any read failure during the sync is reported with code 4, and the command counts as
             // failed.
-            indi = true;
+            readFailed = true;
         }
-        if (indi)
+        if (readFailed)
         {
           ExceptionHandler(4);
           return false;
@@ -216,9 +216,9 @@ namespace PrismPPC
           restart = false;
           // The frame holds 4 bytes per sample, but only its first half is decoded below, 2 bytes
           // a sample.
-          const int betta = 4;
+          const int frameBytesPerSample = 4;
           var RxSamples = MF.RxSamples;
-          RxBuffer = new byte[RxSamples * betta];
+          RxBuffer = new byte[RxSamples * frameBytesPerSample];
           RxData = new int[RxSamples];
           StackingData = new long[RxSamples];
           for (int i = 0; i < RxSamples; i++) StackingData[i] = 0;

@@ -152,7 +152,7 @@ namespace EasyView
 			// menuItem2
 			// 
 			this.menuItem2.Text = "Open";
-			this.menuItem2.Click += new System.EventHandler(this.menuItem1_Click);
+			this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
 			// 
 			// menuItem8
 			// 
@@ -388,7 +388,7 @@ namespace EasyView
 			CanvasGraph.FillRectangle(new System.Drawing.SolidBrush(this.BackColor), CanvasRect);
 		}
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void menuItem2_Click(object sender, System.EventArgs e)
 		{
 			Open_Click();
 		}

@@ -116,17 +116,15 @@ namespace EasyView
 		{
 			if (pal == null) return;
 
-			// These two names are swapped on purpose: Height holds the rectangle's width and Width
-			// holds its height.
-			int Height = r.Width;
-			int Width = r.Height;
+			int width = r.Width;
+			int height = r.Height;
 
-			Rectangle ready = new Rectangle(0, 0, Height - 2, Width - 2);
+			Rectangle ready = new Rectangle(0, 0, width - 2, height - 2);
 			// Each bitmap row takes one palette entry, scaled to 0..255. For the 251-pixel main
 			// box there are 249 rows, so Y is about 1.024 and the last row reads entry 254.
-			float Y = 255f / (Width - 2);
+			float Y = 255f / (height - 2);
 
-			Bitmap bmp = new Bitmap(Height - 2, Width - 2);
+			Bitmap bmp = new Bitmap(width - 2, height - 2);
 			System.Drawing.Imaging.BitmapData bmpData = bmp.LockBits(ready, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 			byte *ptr = (byte *)bmpData.Scan0.ToPointer();
 			// Rows can be padded to four bytes, so indexing uses the stride rather than width * 3.
@@ -134,10 +132,10 @@ namespace EasyView
 			int stride = bmpData.Stride;
 
 			float yIndex = 0;
-			for (int y = 0; y < Width - 2; y++) // image row
+			for (int y = 0; y < height - 2; y++) // image row
 			{
 				Color c = pal.PaletteData[(int)yIndex].PaletteColor;
-				for (int x = 0; x < Height - 2; x++) // image column
+				for (int x = 0; x < width - 2; x++) // image column
 				{
 					// Format24bppRgb stores bytes in blue, green, red order.
 					ptr[y * stride + x * 3] = c.B;
@@ -157,7 +155,7 @@ namespace EasyView
 			else
 				p = new Pen(Color.Gray);
 
-			gx.DrawRectangle(p, new Rectangle(0, 0, Height - 1, Width - 1));
+			gx.DrawRectangle(p, new Rectangle(0, 0, width - 1, height - 1));
 			p.Dispose();
 
 			bmp.Dispose();

@@ -88,7 +88,7 @@ public class TPaletteColors {
 		if (Index < 0) Index = 0;
 		if (Index == 0) 
 				PaletteColor.Position = 0;
-		else if (Index == 9)
+		else if (Index == Max - 1)
 			PaletteColor.Position = 255;
 		else if (Index > 0) {
 			// A new anchor's position is raised to at least that of the nearest active slot below
@@ -113,10 +113,10 @@ public class TPaletteColors {
 			i = Index; i1 = i;
 			// Searches outward in both directions from Index for the nearest active slot,
 			// preferring the lower one; returns null if none is active.
-			while ((i != 0 || i1 != 9) && !_PaletteStates[i] && !_PaletteStates[i1]) {
+			while ((i != 0 || i1 != Max - 1) && !_PaletteStates[i] && !_PaletteStates[i1]) {
 				if (i > 0)
 					i--;
-				if (i1 < 9)
+				if (i1 < Max - 1)
 					i1++;
 			}
 			if (_PaletteStates[i]) {
@@ -143,7 +143,7 @@ public class TPaletteColors {
 		if (Index < NextIndex) {
 			Index = NextIndex;
 		}
-		if (Index < 9 && Index >= 0) {
+		if (Index < Max - 1 && Index >= 0) {
 			i = Index + 1;
 			while (i < Max && !_PaletteStates[i])
 				i++;
@@ -206,7 +206,7 @@ public class TPaletteColors {
 		}
 		// Slots 0 and 9 must both be active or the palette cannot span 0 to 255; the caller falls
 		// back to the default palette.
-		if (!(_PaletteStates[0] && _PaletteStates[9]))
+		if (!(_PaletteStates[0] && _PaletteStates[Max - 1]))
 			throw new Exception("Currupted Palette data in aregistry!");
 	}
 	public bool CheckState(byte i) {
@@ -244,7 +244,7 @@ public class TPalette {
 		if (PaletteColors == null) {
 			this._PaletteColors = new TPaletteColors();
 			this._PaletteColors.Assign(new TPaletteColor(Color.White, 0), 0);
-			this._PaletteColors.Assign(new TPaletteColor(Color.Black, 255), 9);
+			this._PaletteColors.Assign(new TPaletteColor(Color.Black, 255), TPaletteColors.Max - 1);
 		} else
 			this._PaletteColors = PaletteColors;
 		this.PaletteData = new TPaletteColor[256];
@@ -261,7 +261,7 @@ public class TPalette {
 
 		// The end anchor of each segment becomes the start of the next; j follows NextIndex so
 		// inactive slots are skipped.
-		while (j < 10) {
+		while (j < TPaletteColors.Max) {
 			
 			if (last_Color != null)
 				_Color = last_Color;
@@ -289,7 +289,7 @@ public class TPalette {
 					b += deltaB;
 				}
 			}else
-				j = 10;
+				j = TPaletteColors.Max;
 		}
 		// Entries from the last anchor to 255 repeat that anchor, so a last anchor below 255 still
 		// fills the table.

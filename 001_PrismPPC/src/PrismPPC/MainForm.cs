@@ -36,9 +36,9 @@ namespace PrismPPC
         private const string userRoot = "HKEY_CURRENT_USER";
 
         private const string subkey = "PrismMobile";
-        public const string keyName = "HKEY_CURRENT_USER\\Software\\PrismMobile";
+        public const string keyName = userRoot + "\\Software\\" + subkey;
 
-		public string VersionBuild = "Build 16.0606";
+		public string VersionBuild = MajorVersionBuild + MinorVersionBuild;
 
         private const string MajorVersionBuild = "Build 16.0606";
         public const string SoftwareCaption = "PrismMobile 1.059";
@@ -50,8 +50,8 @@ namespace PrismPPC
         private const double LightSpeed = 3e+08;
 
         private double tracedistance = 0.05;
-        private double wheeldiameter = 0.126;
-        private int pulsesperrevolution = 128;
+        private double wheeldiameter = DefaultWheelDiameter;
+        private int pulsesperrevolution = DefaultPulsesPerRevolution;
         public double PulsesPerTrace = 16;
 
         public ProcessStatus Process = ProcessStatus.Initialized;

@@ -84,8 +84,8 @@ namespace EasyView
 			int i = System.Convert.ToInt16((sender as PictureBox).Tag) - 1;
 			// The palette is saved, then read back into the thumbnail's palette, so the thumbnail
 			// shows what the registry now holds.
-			CurrentPalette.SavePaletteToRegistry("HKEY_CURRENT_USER\\Software\\PrismMobile", "Palette" + i.ToString());
-			Palettes[i].LoadPaletteFromRegistry("HKEY_CURRENT_USER\\Software\\PrismMobile", "Palette" + i.ToString());
+			CurrentPalette.SavePaletteToRegistry(EWForm.keyName, "Palette" + i.ToString());
+			Palettes[i].LoadPaletteFromRegistry(EWForm.keyName, "Palette" + i.ToString());
 			PalettesPic[i].Refresh();
 		}
 
@@ -311,7 +311,7 @@ namespace EasyView
 		{
 			timer1.Enabled = false;
 			int i = System.Convert.ToInt16(pb.Tag) - 1;
-			CurrentPalette.LoadPaletteFromRegistry("HKEY_CURRENT_USER\\Software\\PrismMobile", "Palette" + i.ToString());
+			CurrentPalette.LoadPaletteFromRegistry(EWForm.keyName, "Palette" + i.ToString());
 			ApplyPalette(CurrentPalette);
 			PalettesFirstHit = true;
 		}
@@ -396,7 +396,7 @@ namespace EasyView
 				for (int j = 0; j < 6; j++)
 				{
 					Palettes[j] = new TPalette();
-					Palettes[j].LoadPaletteFromRegistry("HKEY_CURRENT_USER\\Software\\PrismMobile", "Palette" + j.ToString());
+					Palettes[j].LoadPaletteFromRegistry(EWForm.keyName, "Palette" + j.ToString());
 				}
 				
 				PalleteTBar.Enabled = false;

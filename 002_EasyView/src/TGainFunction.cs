@@ -55,7 +55,7 @@ public class TGainFunction {
 	}
 	public void RebuildGainFunction() {
 		double k, b, b1;
-		int x, x1;
+		int x;
 		// The last point is forced to span to the end of the time range; earlier points span to
 		// the next point's fraction. Point y values are decibels, so y=20 gives a linear factor of
 		// 10. Samples past the time range keep old values.

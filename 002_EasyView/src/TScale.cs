@@ -77,7 +77,7 @@ public class TScale{
 			// is filled white.
 			sp *= 3;
 			for (int i = 0; i < sizen; i++) {
-				rgbValues[sp + i] = (byte)255;
+				rgbValues[sp + i] = 255;
 			}
 		}
 	}
@@ -196,10 +196,10 @@ public class TScale{
 			for (i = 0; i < BigStepsQ; i++) {
 				s = dv.ToString("G");
 				ts = gxBuffer.MeasureString(s, f);
-				dy = (int)BigSteps[i] - ((int)ts.Height>>1);
+				dy = BigSteps[i] - ((int)ts.Height>>1);
 				if (dy < 0)
 					dy = 0;
-				gxBuffer.DrawString(s, f, black, new RectangleF((int)((Width - ts.Width - 7)), dy, (int)ts.Width, (int)ts.Height));
+				gxBuffer.DrawString(s, f, black, new RectangleF((int)(Width - ts.Width - 7), dy, (int)ts.Width, (int)ts.Height));
 				dv += (int)BigStep;
 			}
 			//Caption

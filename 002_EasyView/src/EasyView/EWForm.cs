@@ -309,8 +309,8 @@ namespace EasyView
 			MyHeight		= ClientHeight - ScaleHeight - BorderWidth * 2;
 			// The overview window takes one third of the output width, at a 3:2 aspect. For
 			// example, MyWidth 192 gives 64 x 42.
-			zwWidth			= (int)((float)MyWidth / 3f);
-			zwHeight		= (int)((float)zwWidth * 2.0 / 3.0);
+			zwWidth			= (int)(MyWidth / 3f);
+			zwHeight		= (int)(zwWidth * 2.0 / 3.0);
 
 			// Битмэпы
 			if(OutBmp != null) OutBmp.Dispose();
@@ -579,10 +579,10 @@ namespace EasyView
 					CanvasGraph.DrawRectangle(new Pen(Color.Black, 2), ZoomWinFrameRect);
 
 					// На этом фрейме показать видимую область
-					ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * (float)TraceFrom / (float)ProfRectInit.Width);
-					ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * (float)SampleFrom / (float)ProfRectInit.Height);
-					ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * (float)ProfRect.Width / (float)ProfRectInit.Width);
-					ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * (float)ProfRect.Height / (float)ProfRectInit.Height);
+					ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * TraceFrom / ProfRectInit.Width);
+					ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * SampleFrom / ProfRectInit.Height);
+					ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * ProfRect.Width / ProfRectInit.Width);
+					ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * ProfRect.Height / ProfRectInit.Height);
 					CanvasGraph.DrawRectangle(new Pen(Color.Red, 1), ZoomWinVisibleRect);
 				}
 
@@ -784,10 +784,10 @@ namespace EasyView
 			Y_old = e.Y;
 			if(Profile != null && !FitToScreen && ShowZoomWin)
 			{
-				ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * (float)TraceFrom / (float)ProfRectInit.Width);
-				ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * (float)SampleFrom / (float)ProfRectInit.Height);
-				ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * (float)ProfRect.Width / (float)ProfRectInit.Width);
-				ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * (float)ProfRect.Height / (float)ProfRectInit.Height);
+				ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * TraceFrom / ProfRectInit.Width);
+				ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * SampleFrom / ProfRectInit.Height);
+				ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * ProfRect.Width / ProfRectInit.Width);
+				ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * ProfRect.Height / ProfRectInit.Height);
 				gxZoomWin.DrawImage(ProfBmp, gxZoomWinRect, ProfRectInit, GraphicsUnit.Pixel);
 			}
 		}
@@ -891,10 +891,10 @@ namespace EasyView
 					dx += TraceFrom;
 
 					CanvasGraph.DrawImage(ZoomWinBmp, ZoomWinRect.X, ZoomWinRect.Y);
-					ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * (float)dx / (float)ProfRectInit.Width);
-					ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * (float)dy / (float)ProfRectInit.Height);
-					ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * (float)ProfRect.Width / (float)ProfRectInit.Width);
-					ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * (float)ProfRect.Height / (float)ProfRectInit.Height);
+					ZoomWinVisibleRect.X = ZoomWinRect.X + (int)((float)ZoomWinRect.Width * dx / ProfRectInit.Width);
+					ZoomWinVisibleRect.Y = ZoomWinRect.Y + (int)((float)ZoomWinRect.Height * dy / ProfRectInit.Height);
+					ZoomWinVisibleRect.Width = (int)((float)ZoomWinRect.Width * ProfRect.Width / ProfRectInit.Width);
+					ZoomWinVisibleRect.Height = (int)((float)ZoomWinRect.Height * ProfRect.Height / ProfRectInit.Height);
 					using(Pen red = new Pen(Color.Red, 1)) CanvasGraph.DrawRectangle(red, ZoomWinVisibleRect);
 				}
 			}

@@ -124,9 +124,7 @@ namespace EasyView
 
 				Gain.GainPointsCount = (byte)btr;
 				if((btr < 11) && (btr > 0))
-				{ nokh = (btr > 1) ? (Gain.MaxGainPointsCount-1) / (btr-1) : 0;
-
-				  for(i = 0; i < btr; i++)
+				{ for(i = 0; i < btr; i++)
 				  { f = BitConverter.ToSingle(Buf, 3119+i*8);
 				    Gain.GainPoints[i].x = f;
 				    f = BitConverter.ToSingle(Buf, 3119+i*8+4);

@@ -178,7 +178,7 @@ namespace EasyView
 				// Recomputes tMin and tMax before the slider is moved, because ValueChanged clamps
 				// to them.
 				this.ColorCBox1_Click_1(ColorCBoxes[i], null);
-				TPaletteColor col = CurrentPalette.PaletteColors.GetForce(i) as TPaletteColor;
+				TPaletteColor col = CurrentPalette.PaletteColors.GetForce(i);
 				if (col != null)
 				{
 					// This must be set before the slider value. Setting the value raises
@@ -210,7 +210,7 @@ namespace EasyView
 		{
 			int ie = System.Convert.ToInt32((sender as CheckBox).Tag) - 1;
 			int value;
-			int value2 = System.Convert.ToInt32((ColorButton.Tag)) - 1;
+			int value2 = System.Convert.ToInt32(ColorButton.Tag) - 1;
 
 			// The end stops can never be unchecked, so they always take the assign branch below.
 			if ((ie == 0) || (ie == 9))
@@ -224,26 +224,26 @@ namespace EasyView
 			}
 			else
 			{
-				TPaletteColor prevcol = CurrentPalette.PaletteColors.GetPrevious(ie) as TPaletteColor;
+				TPaletteColor prevcol = CurrentPalette.PaletteColors.GetPrevious(ie);
 				// With no stop above, the bound is the top of the slider (255). With no stop
-				// below, it is 0 (line 214).
+				// below, it is 0.
 				if (prevcol != null)
 					tMin = 255 - prevcol.Position;
 				else
 					tMin = 255;
 
-				TPaletteColor nextcol = CurrentPalette.PaletteColors.GetNext(ie) as TPaletteColor;
+				TPaletteColor nextcol = CurrentPalette.PaletteColors.GetNext(ie);
 				if (nextcol != null)
 					tMax = 255 - nextcol.Position;
 				else
 					tMax = 0;
 
-				TPaletteColor col = CurrentPalette.PaletteColors.GetForce(ie) as TPaletteColor;
+				TPaletteColor col = CurrentPalette.PaletteColors.GetForce(ie);
 				if (col != null)
 					value = 255 - col.Position;
 				else
 				{
-					value = System.Convert.ToInt32((tMin + tMax) / 2);
+					value = (tMin + tMax) / 2;
 					col = new TPaletteColor(ColorButtons[ie].BackColor, (Byte)(255 - value));
 				}
 
@@ -275,7 +275,7 @@ namespace EasyView
 				// readable.
 				ColorButton.ForeColor = ColorButtons[i].ForeColor = Color.FromArgb(255 - col.R, 255 - col.G, 255 - col.B);
 
-				TPaletteColor tcol = CurrentPalette.PaletteColors.GetForce(i) as TPaletteColor;
+				TPaletteColor tcol = CurrentPalette.PaletteColors.GetForce(i);
 				// For a stop that is off, only the button colour changes; the palette picks it up
 				// when the stop is checked.
 				if ((tcol != null) && (ColorCBoxes[i].Checked == true))
@@ -329,7 +329,7 @@ namespace EasyView
 
 			for (int i = 0; i < 10; i++)
 			{
-				col = pal.PaletteColors.GetForce(i) as TPaletteColor;
+				col = pal.PaletteColors.GetForce(i);
 				if ((col != null) && (pal.CheckState((Byte)i) == true))
 				{
 					ColorCBoxes[i].Checked = true;
@@ -428,8 +428,7 @@ namespace EasyView
 			this.DialogResult = DialogResult.OK;
 		}
 		
-	#region Windows Form Designer generated code
-	/// <summary>
+		/// <summary>
 		/// Clean up any resources being used.
 		/// </summary>
 		protected override void Dispose( bool disposing )
@@ -876,6 +875,5 @@ namespace EasyView
 
 		}
 		#endregion
-	#endregion
 	}
 }

@@ -85,7 +85,7 @@ public class TGainFunction
         GainPointsNo = gainpointscount - 1; //Число интервалов для вычисления
         // Uses every Nth of the nine points, e.g. 5 points gives step 2, indices 0,2,4,6,8.
         GainPointsStep = (MaxGainPointsCount - 1) / GainPointsNo;
-        t2 = (double)timerangesamples / (float)GainPointsNo;
+        t2 = (double)timerangesamples / GainPointsNo;
 
         tmpGainPointNo = 0;
         rpos = 0;

@@ -70,9 +70,9 @@ public class TPalette
 				// Per-step colour increments. For example, white to black over positions 0..255
 				// gives -1 per step. Equal positions divide by zero, but the inner loop then runs
 				// no steps.
-				RedAdd = ((double)(tpc2.Red - tpc1.Red) / (double)(tpc2.Position - tpc1.Position));
-				GreenAdd = ((double)(tpc2.Green - tpc1.Green) / (double)(tpc2.Position - tpc1.Position));
-				BlueAdd = ((double)(tpc2.Blue - tpc1.Blue) / (double)(tpc2.Position - tpc1.Position));
+				RedAdd = (double)(tpc2.Red - tpc1.Red) / (tpc2.Position - tpc1.Position);
+				GreenAdd = (double)(tpc2.Green - tpc1.Green) / (tpc2.Position - tpc1.Position);
+				BlueAdd = (double)(tpc2.Blue - tpc1.Blue) / (tpc2.Position - tpc1.Position);
 				
 				red = green = blue = 0;
 				for (int j = tpc1.Position; j < tpc2.Position; j++)
@@ -161,7 +161,7 @@ public class TPalette
 			PaletteColors.LoadPaletteColorsFromRegistry(keyName, PaletteName);
 			RebuildPalette();
 			}//---try End---
-		catch (Exception ex)
+		catch (Exception)
 			{
 			//setup default vars
 			ApplyPaletteColors(null);

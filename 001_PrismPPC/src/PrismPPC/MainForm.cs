@@ -757,7 +757,7 @@ namespace PrismPPC
             MyWidth=4*(MyWidth/4);
             ClientHeight=this.ClientSize.Height;
             MyHeight=ClientHeight-YOffset-ScaleHeight-YTop;
-            ChHeight=(int)((double)MyHeight/(double)(ChannelsQ))-YSpace;
+            ChHeight=(int)((double)MyHeight/ChannelsQ)-YSpace;
 
             if(gxBuffer!=null) gxBuffer.Dispose();
             if(CanvasBmp!=null) CanvasBmp.Dispose();
@@ -784,8 +784,8 @@ namespace PrismPPC
             CanvasRect=new Rectangle(0,0,MyWidth,ClientHeight);
             BottomScaleRect = new Rectangle(ScaleWidth+XSpace,YTop+MyHeight,MyWidth,ScaleHeight);
             LeftScaleRect = new Rectangle(XSpace,YTop,ScaleWidth,ChHeight);
-            CoordRect=new Rectangle(0,0,(int)(0.6*(double)MyWidth),YTop);
-            BatteryRect=new Rectangle((int)(0.6*(double)MyWidth)+1,0,(int)(0.4*(double)MyWidth)-1,YTop);
+            CoordRect=new Rectangle(0,0,(int)(0.6*MyWidth),YTop);
+            BatteryRect=new Rectangle((int)(0.6*MyWidth)+1,0,(int)(0.4*MyWidth)-1,YTop);
             WarningRect=new Rectangle(0,ClientHeight-YOffset*2-ScaleHeight*2,MyWidth,YOffset);
 
 		    int i;
@@ -1043,7 +1043,7 @@ namespace PrismPPC
                     CanvasBmp.UnlockBits(bmpData);
                 }
 
-                BottomScale=new TScale(this,ScaleOrientation.soHorizontal,BottomScaleRect,0.0,((double)(CanvasRect.Width)*TraceDistance/TraceInPixels),1.0);
+                BottomScale=new TScale(this,ScaleOrientation.soHorizontal,BottomScaleRect,0.0,CanvasRect.Width*TraceDistance/TraceInPixels,1.0);
 
                 this.Warning.HideAllWarnings();
 

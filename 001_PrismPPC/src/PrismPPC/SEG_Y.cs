@@ -106,7 +106,7 @@ namespace PrismPPC
 			// and EndOfFile then do nothing.
 			MF.OutFS = new FileStream(FileName, FileMode.Create);
 			}//---Try End---
-		catch (Exception ex)
+		catch (Exception)
 			{
 			MF.OutFS = null;
 			}//---Catch End---
@@ -223,16 +223,14 @@ namespace PrismPPC
 			for (i = 0; i < Buf[k-1]; i++)
 				{
 				//writing relative time values
-				f = (Buf[k-1] > 1) ? (float)i / (float)(Buf[k-1]-1) : 0;
+				f = (Buf[k-1] > 1) ? (float)i / (Buf[k-1]-1) : 0;
 				b = BitConverter.GetBytes(f);
 				for (j = 0; j < b.Length; ++j)
 					Buf[k + i * (4*2) + j] = b[j];
 				//writing of corresponded gain values
 				b = BitConverter.GetBytes(
-					(float)(
-						(float)MF.SetupDlg.ControlUnit.Gain.GainPoints[l*i] /
-						(float)MF.MaxGain
-						)
+					(float)MF.SetupDlg.ControlUnit.Gain.GainPoints[l*i] /
+					MF.MaxGain
 					);
 				for (j = 0; j < b.Length; ++j)
 					Buf[k + i * (4*2) + j + 4] = b[j];
@@ -277,7 +275,7 @@ namespace PrismPPC
 					break;
 				}
 			//Sample interval
-			k = (short)(((float)MF.TimeRange*1000.0)/((float)(samples-1)));
+			k = (short)(MF.TimeRange*1000.0/(samples-1));
 			Buf[16] = (byte)(k & 0xff);
 			Buf[17] = (byte)((k & 0xff00)>>8);
 			//Number of bytes per data trace/fragment
@@ -578,13 +576,11 @@ namespace PrismPPC
 	    		Buf[115] = (byte)((z & 0xff00)>>8);
 				//#117 (see above) - the (v.2.0) obligatory option.
 				//Sample interval
-				z = (short)(
-					((float)(MF.TimeRange*1000)) /
-					((float)(samples-1)));
+				z = (short)((float)(MF.TimeRange*1000) / (samples-1));
 				Buf[116] = (byte)(z & 0xff);
 	    		Buf[117] = (byte)((z & 0xff00)>>8);
 				//#237-238 yet records
-				z = (short)(0x5555);
+				z = 0x5555;
 				Buf[236] = (byte)(z & 0xff);
 				Buf[237] = (byte)((z & 0xff00)>>8);
 				
@@ -611,7 +607,7 @@ namespace PrismPPC
 						{
 						// Traces are written at their full Samples count. If Samples exceeds
 						// MaxSamples, the length disagrees with the header sample count.
-						k = (int)t.SourceData[j];
+						k = t.SourceData[j];
 						for (l = 0; l < i; l++)
 								{
 								//Writing of 4 bytes packed integer
@@ -630,7 +626,7 @@ namespace PrismPPC
 					// Step below 1 spreads Samples over MaxSamples with linear interpolation. For
 					// example, 256 samples into 512 gives a step of 0.5, so each second value is a
 					// midpoint.
-					SamplesIndex = ((float)MF.TracesArray.Samples/(float)MF.TracesArray.MaxSamples);
+					SamplesIndex = (float)MF.TracesArray.Samples/MF.TracesArray.MaxSamples;
 					for (j = 0, IndS = 0; IndS < MF.TracesArray.Samples - 1; j++, IndS += SamplesIndex)
 						{
 						DeltaSampleData =

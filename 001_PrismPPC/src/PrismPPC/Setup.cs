@@ -496,7 +496,7 @@ namespace PrismPPC
 			for (int k = 0; k < points; k++)
 			{
 				GainBars[k].Maximum = g.MaxGain;
-				GainBars[k].Value = Math.Min((int)g.GainPoints[k * step], g.MaxGain);
+				GainBars[k].Value = Math.Min(g.GainPoints[k * step], g.MaxGain);
 			}
 			g.RebuildGainFunction();
 			Loading = l;

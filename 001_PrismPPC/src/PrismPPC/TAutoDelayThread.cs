@@ -5,7 +5,7 @@ using System.Threading;
 namespace PrismPPC
 {
 	/// <summary>
-	/// Сlass for threading autodelay calibration
+	/// Class for threading autodelay calibration
 	/// </summary>
 	public class TAutoDelayThread
 	{
@@ -106,7 +106,7 @@ namespace PrismPPC
 		    					Application.DoEvents();
 								ts1 = (DateTime.Now - start1);
 								}
-							catch (Exception tex)
+							catch (Exception)
 								{
 								SD.MF.RecThrdObj.ExceptionHandler(4);
 								return false;
@@ -134,7 +134,7 @@ namespace PrismPPC
 		/// </summary>
 		public void Execute()
 			{
-			int res, ds_length, i, j, k, l, m, n;
+			int res, ds_length, i, j, l, m, n;
 			int iteration = 0;
 			bool found, UpStart;
 			found = false;
@@ -174,7 +174,7 @@ namespace PrismPPC
 			    		if (SD.MF.autoEvent.WaitOne())
 			    			{
 			    			SD.Invoke(SD.myDelegate, new object[] { pulsedelay });
-							//==2==Getting trace from stack
+							//Getting trace from stack
 			    			lock (SD.MF.TracesArray)
 			    			if (SD.MF.TracesArray.TracesQueue.Count > 0)
 			    				Ptr = SD.MF.TracesArray.TracesQueue.Peek();
@@ -190,10 +190,10 @@ namespace PrismPPC
 									// The sample is gained and clipped to max_max, then scaled to
 									// ±255. i is the first index above the limit, and 0 when none
 									// is found.
-									res=(int)((double)Ptr.SourceData[j]*ControlUnit.Gain.GainFunction[j]);
+									res=(int)(Ptr.SourceData[j]*ControlUnit.Gain.GainFunction[j]);
 							    	if(res > SD.MF.max_max)	res=SD.MF.max_max;
 							    	if(res < -1*SD.MF.max_max)	res=-1*SD.MF.max_max;
-									ds_length = (int)(((double)(res)/(double)SD.MF.max_max)*255);
+									ds_length = (int)((double)res/SD.MF.max_max*255);
 					    			if (ds_length > 255)	ds_length = 255;
 						    		if (Math.Abs(ds_length) > limit)
 						    			{

@@ -137,7 +137,6 @@ namespace PrismPPC
                 string pstr = " " + BatteryPercent.ToString() + "% " + BatteryValue.ToString("00.00") + " V";
                 Font f = new Font("Arial", 7, FontStyle.Regular);
                 SizeF psize = new SizeF();
-                Pen p = new Pen(Color.Black, 1);
                 int t;
                 {
                     t = 8;
@@ -161,7 +160,6 @@ namespace PrismPPC
                             );
                     }
                     f.Dispose();
-                    p.Dispose();
                 }
 
 
@@ -177,7 +175,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay0)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
+                            if (Sounds) NativeMethods.MessageBeep(NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }
@@ -188,7 +186,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay5)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
+                            if (Sounds) NativeMethods.MessageBeep(NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }
@@ -199,7 +197,7 @@ namespace PrismPPC
                         dt = System.DateTime.Now - t1;
                         if (dt.TotalMilliseconds > BeepDelay10)
                         {
-                            if (Sounds) NativeMethods.MessageBeep((uint)NativeMethods.MB_ICONASTERISK);
+                            if (Sounds) NativeMethods.MessageBeep(NativeMethods.MB_ICONASTERISK);
                             t1 = System.DateTime.Now;
                         }
                     }

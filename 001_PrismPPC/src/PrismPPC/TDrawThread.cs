@@ -47,16 +47,16 @@ namespace PrismPPC
                 jj = N;
             else
             {
-                jj = (int)(N * (float)MF.TracesArray.MaxSamples / (float)MF.TracesArray.Samples + 0.5);
+                jj = (int)(N * (float)MF.TracesArray.MaxSamples / MF.TracesArray.Samples + 0.5);
                 if (jj > MF.TracesArray.MaxSamples - 1) jj = MF.TracesArray.MaxSamples - 1;
             }
              
             // nn is the difference between the current Delay and the one stored in OldDelay for
             // this channel. With ApplyDelay the read index moves back by nn and is clamped to
             // 0..Samples-1.
-            nn = (short)(MF.TracesArray.Delay - MF.TracesArray.OldDelay[(int)Ptr.Ch]);
+            nn = (short)(MF.TracesArray.Delay - MF.TracesArray.OldDelay[Ptr.Ch]);
             
-            DelayedSig = (short)MF.TracesArray.OldDelay[(int)Ptr.Ch];
+            DelayedSig = (short)MF.TracesArray.OldDelay[Ptr.Ch];
             if (MF.ApplyDelay)
             {
                 N -= (short)nn;
@@ -64,7 +64,7 @@ namespace PrismPPC
                 if (N >= Ptr.Samples) N = (short)(Ptr.Samples - 1);
             }
 
-            nn = (int)(Ptr.SourceData[N]);
+            nn = Ptr.SourceData[N];
 
             double ff =
                 nn * SD.ControlUnit.Gain.GainFunction[jj];
@@ -175,24 +175,24 @@ namespace PrismPPC
                             for (short aa = (short)(yy + 1); aa <= (short)(yy + kk - 1); aa++)
                                 d += (GetDataFromTrace(Ptr, aa));
 
-                            d += GetDataFromTrace(Ptr, (short)(yy + kk)) * ((yy + kk) - (int)((yy + kk)));
+                            d += GetDataFromTrace(Ptr, (short)(yy + kk)) * ((yy + kk) - (int)(yy + kk));
 
                             d /= kk;
                         }
                         else
                         {
-                            if (yy + 1 - (int)((yy + kk)) > 1)
-                                d += GetDataFromTrace(Ptr, (short)(yy + 1)) * (yy - (int)((yy + kk)));
+                            if (yy + 1 - (int)(yy + kk) > 1)
+                                d += GetDataFromTrace(Ptr, (short)(yy + 1)) * (yy - (int)(yy + kk));
                             else
-                                d += GetDataFromTrace(Ptr, (short)(yy + 1)) * (yy + 1 - (int)((yy + kk)));
+                                d += GetDataFromTrace(Ptr, (short)(yy + 1)) * (yy + 1 - (int)(yy + kk));
                         }
 
                         dd += kk;
 
                         // (byte)d truncates the averaged value to a palette index.
-                        RR = MF.InitialPalette.PaletteData[(int)((byte)d)].Red;
-                        GG = MF.InitialPalette.PaletteData[(int)((byte)d)].Green;
-                        BB = MF.InitialPalette.PaletteData[(int)((byte)d)].Blue;
+                        RR = MF.InitialPalette.PaletteData[(byte)d].Red;
+                        GG = MF.InitialPalette.PaletteData[(byte)d].Green;
+                        BB = MF.InitialPalette.PaletteData[(byte)d].Blue;
                     }
 
                               
@@ -282,7 +282,7 @@ namespace PrismPPC
             // -1.0.
             if (TracesQ == 0)
             {
-                MF.ZeroPoint = -(MF.MaxDepth * FindZeroPointInTrace(Ptr) / (float)Ptr.Samples);
+                MF.ZeroPoint = -(MF.MaxDepth * FindZeroPointInTrace(Ptr) / Ptr.Samples);
                 MF.DrawLeftScale();
             }
             TracesQ++;
@@ -353,7 +353,7 @@ namespace PrismPPC
         {
             int MaxPos = 0, maxx;
             maxx = Ptr.GetMaxInSourceTrace();
-            while (Math.Abs(Ptr.SourceData[MaxPos]) < (int)(maxx / 2) && MaxPos<Ptr.Samples)
+            while (Math.Abs(Ptr.SourceData[MaxPos]) < maxx / 2 && MaxPos<Ptr.Samples)
                 MaxPos++;
             if (MaxPos < Ptr.Samples-1)
             {
@@ -578,7 +578,7 @@ namespace PrismPPC
         /// </summary>
         public void PolyExecute()
         {
-            double kk = (double)(MF.TracesArray.Samples - 1) / (double)SD.MyWidth;
+            double kk = (double)(MF.TracesArray.Samples - 1) / SD.MyWidth;
             double d;
             double yy;
             double dd;
@@ -624,7 +624,7 @@ namespace PrismPPC
                                 SD.ADT.Ptr = T;
 
                             MF.drawEvent.Set();
-                            kk = (double)(T.Samples - 1) / (double)SD.MyWidth;
+                            kk = (double)(T.Samples - 1) / SD.MyWidth;
                             dd = 0;
                             // Channel bands are stacked: Ch 1 with ChHeight 100 and YSpace 10
                             // starts at y2 = 120.
@@ -650,16 +650,16 @@ namespace PrismPPC
                                         d += (255 - GetDataFromTrace(T, aa));
 
                                     d += (255 - GetDataFromTrace(T, (short)(yy + kk)))
-                                        * ((yy + kk) - (int)((yy + kk)));
+                                        * ((yy + kk) - (int)(yy + kk));
 
                                     d /= kk;
                                 }
                                 else
                                 {
-                                    if (yy + 1 - (int)((yy + kk)) > 1)
-                                        d += (255 - GetDataFromTrace(T, (short)(yy + 1))) * (yy - (int)((yy + kk)));
+                                    if (yy + 1 - (int)(yy + kk) > 1)
+                                        d += (255 - GetDataFromTrace(T, (short)(yy + 1))) * (yy - (int)(yy + kk));
                                     else
-                                        d += (255 - GetDataFromTrace(T, (short)(yy + 1))) * ((yy + 1) - (int)((yy + kk)));
+                                        d += (255 - GetDataFromTrace(T, (short)(yy + 1))) * ((yy + 1) - (int)(yy + kk));
                                 }
 
                                 if (d > 255)
@@ -669,7 +669,7 @@ namespace PrismPPC
 
                                 // Scales 0..255 to the band height: 128 with ChHeight 100 gives
                                 // 50.
-                                d = ((double)d / 255.0) * SD.ChHeight;
+                                d = d / 255.0 * SD.ChHeight;
 
 
                                 cr[jj] = new Point(jj + SD.XSpace, (int)d + y2);
@@ -681,10 +681,10 @@ namespace PrismPPC
 
                             // Four closing points (right middle, right bottom, left bottom, left
                             // middle) close the outline along the bottom of the band.
-                            cr[SD.MyWidth] = new Point(SD.XSpace + SD.MyWidth, y2 + (int)(SD.ChHeight / 2)); ;
+                            cr[SD.MyWidth] = new Point(SD.XSpace + SD.MyWidth, y2 + SD.ChHeight / 2);
                             cr[SD.MyWidth + 1] = new Point(SD.XSpace + SD.MyWidth, y2 + SD.ChHeight);
                             cr[SD.MyWidth + 2] = new Point(SD.XSpace, y2 + SD.ChHeight);
-                            cr[SD.MyWidth + 3] = new Point(SD.XSpace, y2 + (int)(SD.ChHeight / 2)); ;
+                            cr[SD.MyWidth + 3] = new Point(SD.XSpace, y2 + SD.ChHeight / 2);
 
 
                             using (SolidBrush white = new SolidBrush(Color.White))

@@ -96,8 +96,6 @@ namespace PrismPPC
                 bool nofix= false;
                 if (position != null)
                 {
-                    string tmp = position.ToString();
-
                     if (position.TimeValid)
                         gga += position.Time.ToString("HHmmss");
                     else
@@ -111,7 +109,6 @@ namespace PrismPPC
                     string dir;
                     if (position.LatitudeValid)
                     {
-                        tmp3 = "";
                         lat = position.Latitude;
                         if (lat < 0)
                             dir = "S";
@@ -137,7 +134,6 @@ namespace PrismPPC
                     gga += ",";
                     if (position.LongitudeValid)
                     {
-                        tmp3 = "";
                         lat = position.Longitude;
                         if (lat < 0)
                             dir = "W";

@@ -196,8 +196,7 @@ namespace PrismPPC
             // The left button applies the permittivity; either button then closes the overlay.
             if (x - ButtonsRect.Left < ButtonWidth)
             {
-                double p = Permitivity;
-                MF.ChangePermitivity(p);
+                MF.ChangePermitivity(Permitivity);
             }
             HideHyperbola();
             MF.AllowHyperbolaDrawing = false;

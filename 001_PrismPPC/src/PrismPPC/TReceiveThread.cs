@@ -116,7 +116,6 @@ namespace PrismPPC
       {
         int j;
 
-          var read = 0;
           byte[] buf = new byte[4];
           bool readFailed = false;
         try
@@ -181,7 +180,7 @@ namespace PrismPPC
           bool rslt = WriteCommand();
           
           // Reads one extra byte after the synchronised zero tune.
-          if (NeedSynchro && rslt) read = stream.ReadByte();
+          if (NeedSynchro && rslt) stream.ReadByte();
         }    
       }
       // Traces received before the command no longer match the new settings, so they are
@@ -352,7 +351,7 @@ namespace PrismPPC
             if (((int)MF.SetupDlg.ControlUnit.UnitType & 4) > 0)
             {
                 // The direction flag is in a different place depending on bit 4 of the unit type.
-                IsDirChange = (sbyte)(RxData[MF.SpaceQuart + 1] >> 5 & 1) != 0;
+                IsDirChange = (RxData[MF.SpaceQuart + 1] >> 5 & 1) != 0;
             }
             else
             {
@@ -467,7 +466,7 @@ namespace PrismPPC
 
                   // Subtracts the stacking count rather than setting it to zero, so any remainder
                   // carries over.
-                  CurNStacks -= (float) MF.TracesArray.Stacking;
+                  CurNStacks -= MF.TracesArray.Stacking;
                   for (var i = 0; i < RxSamples; i++) StackingData[i] = 0;
                   CurWheelCounts = 0;
 

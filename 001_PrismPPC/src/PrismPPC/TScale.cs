@@ -130,7 +130,7 @@ namespace PrismPPC
         /// </summary>
         public unsafe void DrawScale(byte* rgbValues, int sp, int LineSize)
         {
-            int c, e, w, t, b;
+            int c, e, w, t;
             double StepV = this.Min,
                    StepSm = this.Min;
             double StepBg = this.Min;
@@ -235,7 +235,7 @@ namespace PrismPPC
             SizeF psize = new SizeF();
             Pen p = new Pen(Color.Black, 1);
             SolidBrush black = new SolidBrush(Color.Black);
-            double i;
+            int i;
             int t;
             // No label is wider than |Min| + BigStep × tick count, so that is used as the widest
             // text for choosing the font size.
@@ -273,7 +273,7 @@ namespace PrismPPC
                     psize = gxBuffer.MeasureString(pstr, f);
                     // Labels sit to the left of the 10-pixel ticks, centred on each tick's row.
                     gxBuffer.DrawString(pstr, f, black,
-                        new RectangleF((int)(Width - psize.Width - 11), BigSteps[(int)i] - ((int)psize.Height >> 1),
+                        new RectangleF((int)(Width - psize.Width - 11), BigSteps[i] - ((int)psize.Height >> 1),
                                          (int)psize.Width, (int)psize.Height)
                         );
                     p1 += (int)this.BigStep;
@@ -300,7 +300,7 @@ namespace PrismPPC
                     pstr = p1.ToString("G");
                     psize = gxBuffer.MeasureString(pstr, f);
                     gxBuffer.DrawString(pstr, f, black,
-                        new RectangleF(BigSteps[(int)i] - ((int)psize.Width >> 1),
+                        new RectangleF(BigSteps[i] - ((int)psize.Width >> 1),
                                         11,
                                          (int)psize.Width, (int)psize.Height)
                                     );

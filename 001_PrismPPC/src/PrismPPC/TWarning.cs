@@ -104,10 +104,8 @@ namespace PrismPPC
 
             Font f = null;
             SizeF psize = new SizeF();
-            Pen p = new Pen(Color.Black, 1);
 
             int t;
-            int warncount = 0;
             dt = System.DateTime.Now - t1;
 
             t = WarningI;
@@ -178,7 +176,6 @@ namespace PrismPPC
                     WarningDrawed = false;
                 }
             }
-            p.Dispose();
         }
     }
 }

@@ -313,7 +313,7 @@ namespace PrismPPC
                 if (value < Antennas.Count)
                 {
                     selectedindex = value;
-                    selected = (TAntenna)Antennas[value];
+                    selected = Antennas[value];
                 }
             }
         }
@@ -434,10 +434,10 @@ namespace PrismPPC
             // The sample count scales by the ratio of the snapped time range to the entered one.
             // Example: with an entered range of 150 ns, snapped to 200, and mysamples of 480, this
             // gives 200/150*480 = 640.
-            timerangesamples = (int)((double)SelectedAntenna.CurrentTimeRange / (double)SelectedAntenna.CustomTimeRange * (double)mysamples);
+            timerangesamples = (int)((double)SelectedAntenna.CurrentTimeRange / SelectedAntenna.CustomTimeRange * mysamples);
         }
 
-        #region SaveChannel, LoadChanannel
+        #region SaveChannel, LoadChannel
         public void SaveChannel(XmlWriter wr)
         {
             wr.WriteStartElement("Channel" + XmlConvert.ToString(channelnumber));
@@ -928,8 +928,7 @@ namespace PrismPPC
 
         public string GetSettingsInfo(int ChIndex)
         {
-            string r = "PrismMobile 1.04";
-            return r;
+            return "PrismMobile 1.04";
         }
 
         public void SaveSettings()

@@ -112,7 +112,7 @@ namespace PrismPPC
         {
             menuItem2.Enabled = false;
            FolderTView.Nodes.Clear();
-            ProcessDirectory(null, '\\' + "");
+            ProcessDirectory(null, @"\");
             FolderTView.PathSeparator = @"\";
 
 

@@ -134,7 +134,7 @@ namespace PrismPPC
 		/// </summary>
 		public void Execute()
 			{
-			int res, ds_length, i, j, l, m, n;
+			int res, amplitude, i, j, l, m, n;
 			int iteration = 0;
 			bool found, UpStart;
 			found = false;
@@ -193,9 +193,9 @@ namespace PrismPPC
 									res=(int)(Ptr.SourceData[j]*ControlUnit.Gain.GainFunction[j]);
 							    	if(res > SD.MF.max_max)	res=SD.MF.max_max;
 							    	if(res < -1*SD.MF.max_max)	res=-1*SD.MF.max_max;
-									ds_length = (int)((double)res/SD.MF.max_max*255);
-					    			if (ds_length > 255)	ds_length = 255;
-						    		if (Math.Abs(ds_length) > limit)
+									amplitude = (int)((double)res/SD.MF.max_max*255);
+					    			if (amplitude > 255)	amplitude = 255;
+						    		if (Math.Abs(amplitude) > limit)
 						    			{
 						    			i = j;
 						    			break;

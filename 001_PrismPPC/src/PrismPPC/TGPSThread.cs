@@ -103,9 +103,9 @@ namespace PrismPPC
                     
                     gga += ",";
                             
-                    float tmp1;
-                    double tmp2,lat;
-                    string tmp3;
+                    float altitude;
+                    double minutes,lat;
+                    string coordinate;
                     string dir;
                     if (position.LatitudeValid)
                     {
@@ -117,14 +117,14 @@ namespace PrismPPC
                         lat = Math.Abs(lat);
                         // Converts decimal degrees to degrees plus minutes, e.g. 55.5 gives "55"
                         // and 30.0 minutes, written "5530.00000000".
-                        tmp2 = (lat - (int)(lat)) * 60;
-                        tmp3 = ((int)(lat)).ToString("00");
-                        tmp3 += tmp2.ToString("00.00000000", provider2);
-                        gga += tmp3 + ","+ dir;
-                        MF.GPSLat = tmp3+dir;
+                        minutes = (lat - (int)(lat)) * 60;
+                        coordinate = ((int)(lat)).ToString("00");
+                        coordinate += minutes.ToString("00.00000000", provider2);
+                        gga += coordinate + ","+ dir;
+                        MF.GPSLat = coordinate+dir;
                         // Numeric value uses the same ddmm.mmmm layout as the serial path, e.g.
                         // 55.5 gives 5530.0, negated for the southern hemisphere.
-                        MF.GPSLatNum=(int)(lat)*100+tmp2;
+                        MF.GPSLatNum=(int)(lat)*100+minutes;
                         if (dir != "N")
                             MF.GPSLatNum *= -1;
                    }
@@ -140,13 +140,13 @@ namespace PrismPPC
                         else
                             dir = "E";
                         lat = Math.Abs(lat);
-                        tmp2 = (lat - (int)(lat)) * 60;
+                        minutes = (lat - (int)(lat)) * 60;
                         // Longitude uses three degree digits, e.g. 37.25 gives "03715.00000000".
-                        tmp3 = ((int)(lat)).ToString("000");
-                        tmp3 += tmp2.ToString("00.00000000", provider2);
-                        gga += tmp3 + "," + dir; 
-                        MF.GPSLon = tmp3 + dir;
-                        MF.GPSLonNum = (int)(lat) * 100 + tmp2;
+                        coordinate = ((int)(lat)).ToString("000");
+                        coordinate += minutes.ToString("00.00000000", provider2);
+                        gga += coordinate + "," + dir; 
+                        MF.GPSLon = coordinate + dir;
+                        MF.GPSLonNum = (int)(lat) * 100 + minutes;
                         if (dir != "E")
                             MF.GPSLonNum *= -1;
                     }
@@ -178,9 +178,9 @@ namespace PrismPPC
                             gga += ",";
                     if (position.SeaLevelAltitudeValid)
                     {
-                        tmp1=position.SeaLevelAltitude;
-                        MF.GPS_Z = tmp1;
-                        gga += tmp1.ToString("0.0", provider2);
+                        altitude=position.SeaLevelAltitude;
+                        MF.GPS_Z = altitude;
+                        gga += altitude.ToString("0.0", provider2);
                     }
                     else
                     {

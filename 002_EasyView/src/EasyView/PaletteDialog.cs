@@ -210,7 +210,7 @@ namespace EasyView
 		{
 			int ie = System.Convert.ToInt32((sender as CheckBox).Tag) - 1;
 			int value;
-			int value2 = System.Convert.ToInt32(ColorButton.Tag) - 1;
+			int shownStop = System.Convert.ToInt32(ColorButton.Tag) - 1;
 
 			// The end stops can never be unchecked, so they always take the assign branch below.
 			if ((ie == 0) || (ie == 9))
@@ -251,7 +251,7 @@ namespace EasyView
 				// was unchecked.
 				col.PaletteColor = ColorButtons[ie].BackColor;
 				CurrentPalette.Assign(col, ie);
-				if (ie == value2)
+				if (ie == shownStop)
 				{
 					SelectedColorIndex = ie;
 					PalleteTBar.Value = value;
